@@ -38,7 +38,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <param name="eAppSetting">The application setting enum</param>
         /// <param name="value">The value to be saved for an application setting.</param>
         /// <param name="isEncrypted">Whether the app setting value is encrypted or not</param>
-        void SaveAppSettingValue(EAppSetting eAppSetting, string value, bool isEncrypted);
+        void SaveAppSettingValue(EAppSetting eAppSetting, string value, bool isEncrypted = false);
 
         /// <summary>
         /// Gets the proxy information

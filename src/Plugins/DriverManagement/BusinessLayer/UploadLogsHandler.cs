@@ -7,6 +7,7 @@ using Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface;
 using Torritix.DordeTor.Client.ServiceRegistry;
 using Torritix.DordeTor.Client.Utilities;
 using System.Runtime.Versioning;
+using EFileDownloadStatus = Torritix.DordeTor.Client.DomainModel.DriverUpdate.EDriverInstallationStatus;
 
 namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 {

@@ -161,11 +161,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
 
                 switch (operationProgress.OperationInfo.OperationCategory)
                 {                    
-                    case OperationCategory.UpdatesDownload:
+                    case OperationCategory.ScanUpdates:
                         if (operationProgress.IsFinalResponse) {
                             bdbOperationResponse.ExtendedApplicableUpdatesData = operationProgress.ExtendedApplicableUpdatesData;
                         }
                         break;
+                    case OperationCategory.UpdatesDownload:
                     case OperationCategory.UpdatesDownloadAndInstall:
                     case OperationCategory.UpdatesInstall:
                         {

@@ -1,0 +1,120 @@
+using System.Net;
+using System.Text.Json;
+using Torritix.DCF.UA.Bradbury.API.Updates;
+using Torritix.DordeTor.Client.Agent.Host;
+using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
+using Torritix.DordeTor.Client.Plugin.DriverUpdate;
+using Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface;
+using Torritix.DordeTor.Client.Stubs.ReclassificationServer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Tests;
+
+[CollectionDefinition(Name)]
+public class HostCollection : ICollectionFixture<StartedHost>
+{
+    public const string Name = "started host";
+}
+
+/// <summary>
+/// The plug-in as the agent starts it, once for all tests (its resolver and helper are process-wide): a commercial
+/// device with the example's catalog and SDU csv, copied to a folder of its own, and the reclassification server.
+/// </summary>
+public sealed class StartedHost : IDisposable
+{
+    public static readonly string Example = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../example"));
+
+    private readonly HttpListener reclassificationServer;
+
+    public StartedHost()
+    {
+        Folder = Directory.CreateTempSubdirectory("driverupdate-tests").FullName;
+        Directory.CreateDirectory(Path.Combine(Folder, "SDU"));
+        File.Copy(Path.Combine(Example, "data/SDU/SDU-20261101.CSV"), Path.Combine(Folder, "SDU/SDU-20261101.CSV"));
+        CatalogPath = Path.Combine(Folder, "catalog.json");
+        File.Copy(Path.Combine(Example, "catalog.json"), CatalogPath);
+        reclassificationServer = ReclassificationServer.Start(47311, Path.Combine(Example, "labels.json"));
+        DataStore = new CentralDataStore
+        {
+            ProjectType = EProjectType.DordeTorForPCs,
+            FirstServiceStart = true,
+            Device = new DeviceDetails { ServiceTag = "ST7Q2X9", Model = "Latitude 7450", OperatingSystem = "Windows 11 Pro" },
+            Install = new InstallDetails { Version = "5.2.0", ProgramDataDir = Folder, ProgramDataBDBDir = Folder },
+            AppSettings = { [EAppSetting.EnableFullPackage] = "True" },
+        };
+        Policy = new PolicyManager { EnabledFeatures = [EFeatureName.DriverBSODRate, EFeatureName.InventoryDataRequired, EFeatureName.DriverImportanceClassification, EFeatureName.BaselineComplianceDriverUpdate, EFeatureName.BiosPasswordSupport, EFeatureName.DriverScanOnCatalogChangeEnabled] };
+        Bdb = new BradburyUpdateService(CatalogPath, 0, "4.2.0");
+        Agent.InternalPlugins.AddRange([DataStore, Policy, Scheduler, Notifications, new MyAccount { AccessToken = "token" }, Bios, Uploads]);
+        Agent.ExternalPlugins.Add(Bdb);
+        DriverManager = new DriverManager(Agent);
+        DriverManager.OnStartPlugin();
+        SpinWait.SpinUntil(() => Agent.IsRegisteredForEvent("DriverModelUpdateWeeklyJob"), 30000);
+        Thread.Sleep(500);
+    }
+
+    public string Folder { get; }
+    public string CatalogPath { get; }
+    public StandInAgent Agent { get; } = new();
+    public CentralDataStore DataStore { get; }
+    public PolicyManager Policy { get; }
+    public Scheduler Scheduler { get; } = new();
+    public NotificationManager Notifications { get; } = new();
+    public BiosCredentialManager Bios { get; } = new();
+    public FileUpload Uploads { get; } = new();
+    public BradburyUpdateService Bdb { get; }
+    public IDriverManager DriverManager { get; }
+
+    public static RequestDetails NewRequest() => new() { RequestId = Guid.NewGuid().ToString(), ScanSource = EScanSource.UI, LaunchContext = ELaunchContext.ManualLaunch };
+
+    /// <summary>Runs a requested operation and returns every response it sent, up to its final one.</summary>
+    public List<MessageResponse> Run(Func<IDriverManager, Task> operation, int timeoutSeconds = 60)
+    {
+        var responses = new List<MessageResponse>();
+        var final = new TaskCompletionSource();
+        EventHandler<MessageResponse> collect = (_, response) =>
+        {
+            lock (responses)
+            {
+                responses.Add(response);
+            }
+            if (response.ErrorDetails != null || (response.ResponseData as DriverUpdateProgressResponse)?.IsFinalResponse == true)
+            {
+                final.TrySetResult();
+            }
+        };
+        DriverManager.DriverProgressChangedEvent += collect;
+        try
+        {
+            operation(DriverManager).GetAwaiter().GetResult();
+            Assert.True(final.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "no final response");
+            lock (responses)
+            {
+                return responses.ToList();
+            }
+        }
+        finally
+        {
+            DriverManager.DriverProgressChangedEvent -= collect;
+        }
+    }
+
+    /// <summary>Scans as the UI does and returns the final response's data.</summary>
+    public DriverUpdateProgressResponse Scan() => (DriverUpdateProgressResponse)Run(dm => dm.ScanAsync(NewRequest(), null)).Last().ResponseData;
+
+    /// <summary>Replaces the catalog the BDB stand-in reads with the example's, changed by the given edit.</summary>
+    public void EditCatalog(Action<System.Text.Json.Nodes.JsonNode> edit)
+    {
+        var catalog = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(Example, "catalog.json")));
+        edit(catalog);
+        File.WriteAllText(CatalogPath, catalog.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    public void Dispose()
+    {
+        reclassificationServer.Stop();
+        Directory.Delete(Folder, true);
+    }
+}
