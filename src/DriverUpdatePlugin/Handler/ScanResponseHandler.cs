@@ -380,6 +380,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
             foreach (var item in filteredDriverDetails)
             {
+                string driverImportanceLevel = item.DriverImportanceLevel;
                 // Tagging BSOD (Blue Screen of Death) affected drivers. #BSOD
                 if (item.IsBSodCausing)
                 {
@@ -390,6 +391,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 {
                     driversEnumerationFeedData.Append(item + "\t");
                 });
+                item.DriverImportanceLevel = driverImportanceLevel;
                 driversEnumerationFeedData.Append(Environment.NewLine);
             }
             return driversEnumerationFeedData;

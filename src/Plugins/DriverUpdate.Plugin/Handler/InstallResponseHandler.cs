@@ -385,6 +385,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             string installationreturncode = string.Empty;
             foreach (DriverScanDetails driver in updateProgressResponse.DriverDetails)
             {
+                string driverImportanceLevel = driver.DriverImportanceLevel;
                 if (driver.IsBSodCausing)
                 {
                     installStatus = GetDriverInstallationStatus(DriverExitCode.Suppressed.ToString(), DriverExitCode.Suppressed.ToString());
@@ -399,6 +400,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
                 DriverInstallFeedFinalList(driver, strDeviceDetails, installStatus, sessionId)
                     ?.ForEach(delegate (string item) { driversInstallFeedData.Append(item + "\t"); });
+                driver.DriverImportanceLevel = driverImportanceLevel;
                 driversInstallFeedData.Append(Environment.NewLine);
                 Logger.Info(string.Format("Driver Name :{0}. Installation Status: {1} Installation  ErrorCode : {2}",
                     driver.DriverTitle, installerStatus, installationreturncode));
