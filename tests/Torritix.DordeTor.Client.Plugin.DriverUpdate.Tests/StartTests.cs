@@ -10,8 +10,7 @@ using Xunit;
 
 namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Tests;
 
-[Collection(HostCollection.Name)]
-public class StartTests(StartedHost host)
+public class StartTests(StartedHost host) : HostTest(host)
 {
     [Fact]
     public void Started_plugin_resolves_every_registered_service()

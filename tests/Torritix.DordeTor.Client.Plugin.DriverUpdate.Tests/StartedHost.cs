@@ -7,6 +7,7 @@ using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
 using Torritix.DordeTor.Client.Plugin.DriverUpdate;
 using Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface;
 using Torritix.DordeTor.Client.Stubs.ReclassificationServer;
+using Torritix.DordeTor.Client.Utilities;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +18,23 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Tests;
 public class HostCollection : ICollectionFixture<StartedHost>
 {
     public const string Name = "started host";
+}
+
+/// <summary>A test on the started host, which it finds as the example's catalog and the BDB service loaded and running.</summary>
+[Collection(HostCollection.Name)]
+public abstract class HostTest
+{
+    protected HostTest(StartedHost host)
+    {
+        Host = host;
+        host.EditCatalog(_ => { });
+        host.Bdb.StepDelayMilliseconds = 0;
+        host.Agent.ExternalPlugins.Clear();
+        host.Agent.ExternalPlugins.Add(host.Bdb);
+        RegistryUtility.ServiceInstalled = RegistryUtility.ServiceRunning = true;
+    }
+
+    protected StartedHost Host { get; }
 }
 
 /// <summary>
