@@ -65,6 +65,7 @@ public sealed class StartedHost : IDisposable
         };
         Policy = new PolicyManager { EnabledFeatures = [EFeatureName.DriverBSODRate, EFeatureName.InventoryDataRequired, EFeatureName.DriverImportanceClassification, EFeatureName.BaselineComplianceDriverUpdate, EFeatureName.BiosPasswordSupport, EFeatureName.DriverScanOnCatalogChangeEnabled] };
         Bdb = new BradburyUpdateService(CatalogPath, 0, "4.2.0");
+        SystemRestore.RestorePoints.Add((41, "Torritix Client Management Service"));
         Agent.InternalPlugins.AddRange([DataStore, Policy, Scheduler, Notifications, new MyAccount { AccessToken = "token" }, Bios, Uploads]);
         Agent.ExternalPlugins.Add(Bdb);
         DriverManager = new DriverManager(Agent);
@@ -80,15 +81,15 @@ public sealed class StartedHost : IDisposable
     public PolicyManager Policy { get; }
     public Scheduler Scheduler { get; } = new();
     public NotificationManager Notifications { get; } = new();
-    public BiosCredentialManager Bios { get; } = new();
+    public BiosCredentialManager Bios { get; } = new() { Password = "bios-secret" };
     public FileUpload Uploads { get; } = new();
     public BradburyUpdateService Bdb { get; }
     public IDriverManager DriverManager { get; }
 
     public static RequestDetails NewRequest() => new() { RequestId = Guid.NewGuid().ToString(), ScanSource = EScanSource.UI, LaunchContext = ELaunchContext.ManualLaunch };
 
-    /// <summary>Runs a requested operation and returns every response it sent, up to its final one.</summary>
-    public List<MessageResponse> Run(Func<IDriverManager, Task> operation, int timeoutSeconds = 60)
+    /// <summary>Runs a requested operation and returns every response it sent, up to its final one; observe sees each as it comes.</summary>
+    public List<MessageResponse> Run(Func<IDriverManager, Task> operation, Action<MessageResponse> observe = null)
     {
         var responses = new List<MessageResponse>();
         var final = new TaskCompletionSource();
@@ -97,6 +98,7 @@ public sealed class StartedHost : IDisposable
             lock (responses)
             {
                 responses.Add(response);
+                observe?.Invoke(response);
             }
             if (response.ErrorDetails != null || (response.ResponseData as DriverUpdateProgressResponse)?.IsFinalResponse == true)
             {
@@ -107,7 +109,7 @@ public sealed class StartedHost : IDisposable
         try
         {
             operation(DriverManager).GetAwaiter().GetResult();
-            Assert.True(final.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "no final response");
+            Assert.True(final.Task.Wait(TimeSpan.FromSeconds(60)), "no final response");
             lock (responses)
             {
                 return responses.ToList();
@@ -121,6 +123,14 @@ public sealed class StartedHost : IDisposable
 
     /// <summary>Scans as the UI does and returns the final response's data.</summary>
     public DriverUpdateProgressResponse Scan() => (DriverUpdateProgressResponse)Run(dm => dm.ScanAsync(NewRequest(), null)).Last().ResponseData;
+
+    /// <summary>Downloads and installs the drivers as the UI does, in the given launch context, and returns the final response's data.</summary>
+    public DriverUpdateProgressResponse Install(List<DriverScanDetails> drivers, ELaunchContext launchContext = ELaunchContext.ManualLaunch)
+    {
+        RequestDetails request = NewRequest();
+        request.LaunchContext = launchContext;
+        return (DriverUpdateProgressResponse)Run(dm => dm.DownloadInstallAsync(request, null, drivers)).Last().ResponseData;
+    }
 
     /// <summary>Replaces the catalog the BDB stand-in reads with the example's, changed by the given edit.</summary>
     public void EditCatalog(Action<System.Text.Json.Nodes.JsonNode> edit)

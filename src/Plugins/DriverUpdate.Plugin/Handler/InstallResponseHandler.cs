@@ -690,6 +690,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 return;
             }
 
+            notApplicableDriverIds.Clear();
             fileProgress.Where(x => x.ResultCode == ExtensibleApplyResultCode.InventoryFailed.ToString())
                     ?.ToList()?.ForEach(x => notApplicableDriverIds.Add(x.DriverId));
         }
