@@ -113,9 +113,9 @@ public class ScanTests(StartedHost host) : HostTest(host)
         Assert.Equal(EDriverScanStatus.Error, Host.DataStore.Scans.Last().Status);
 
         Host.Agent.ExternalPlugins.Add(Host.Bdb);
-        Host.Bdb.StepDelayMilliseconds = 500;
+        Host.Bdb.StepDelayMilliseconds = 1000;
         Host.Bdb.GetApplicableUpdatesDataAsync("another client", new ApplicationInfo("other", "1", false), null, null, null);
-        Thread.Sleep(700);
+        Thread.Sleep(1500);
         MessageResponse busy = Host.Run(dm => dm.ScanAsync(StartedHost.NewRequest(), null)).Last();
         Assert.Equal(nameof(ServiceStates.Busy), busy.ErrorDetails.ErrorNumber);
         Assert.Equal("another client", ((DriverUpdateProgressResponse)busy.ResponseData).DriverOperationInfo.Owner);
