@@ -297,10 +297,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Models
         public List<ExtensibleUpdateComponentApplyResult> UpdateComponentApplyResultList { get; set; } = new();
     }
 
-    public class UpdatesDownloadResult
-    {
-        public List<string> DownloadedReleaseIds { get; set; } = new();
-    }
+    public class UpdatesDownloadResult;
 
     public class OperationProgressChangedEventArgs : EventArgs
     {
@@ -423,7 +420,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Updates
             Run(OperationCategory.UpdatesDownload, clientRequestId, async (operation, token) =>
             {
                 await Download(operation, updates, token);
-                operation.Final(ProgressStage.DependencyDownload, final => final.UpdatesDownloadResult = new UpdatesDownloadResult { DownloadedReleaseIds = updates.Select(update => update.ReleaseId).ToList() });
+                operation.Final(ProgressStage.DependencyDownload, final => final.UpdatesDownloadResult = new UpdatesDownloadResult());
             });
 
         public Task ApplyUpdatesAsync(string clientRequestId, ApplicationInfo applicationInfo, List<TorritixUpdatePackageInfo> updates, ProxyInfo proxy, Uri catalogLocation, Dictionary<string, object> extendedParameters) =>
