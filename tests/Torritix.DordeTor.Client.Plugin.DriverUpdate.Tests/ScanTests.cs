@@ -16,6 +16,7 @@ public class ScanTests(StartedHost host) : HostTest(host)
     [Fact]
     public void Requested_scan_reports_progress_then_the_applicable_drivers_and_saves_them()
     {
+        Host.EditCatalog(catalog => catalog["Applicable"][1]["Name"] = "Realtek Audio Driver {HDA}");
         List<MessageResponse> responses = Host.Run(dm => dm.ScanAsync(StartedHost.NewRequest(), null));
 
         Assert.True(responses.Count > 1);
@@ -35,6 +36,7 @@ public class ScanTests(StartedHost host) : HostTest(host)
         Assert.StartsWith("service_tag\tplatform", rows[0]);
         Assert.Equal(1 + 5 + 2, rows.Length);
         Assert.Contains(rows, row => row.Contains("\tNET4K9\t") && row.Contains("\tOptional-Suppressed\t"));
+        Assert.Contains(rows, row => row.Contains("\tAUD7X2\tNA\tRealtek Audio Driver {HDA}\t"));
     }
 
     [Fact]

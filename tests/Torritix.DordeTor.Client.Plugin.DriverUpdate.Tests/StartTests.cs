@@ -19,6 +19,7 @@ public class StartTests(StartedHost host) : HostTest(host)
 
         Assert.IsType<CommercialDriverProcessor>(services.GetRequiredService<IDriverProcessor>());
         Assert.Equal(4, services.GetServices<IBaseHandler>().Count());
+        Assert.Null(DriverUpdateDependencyResolver.ApplicationConfiguration["DriverReclassificationUrl"]);
         foreach (Type service in new[] { typeof(IFlowManager), typeof(IMessageRouterManager), typeof(IMessageTracker), typeof(IExternalHandler), typeof(IScanResponseHandler), typeof(IInstallResponseHandler), typeof(IDbHandler), typeof(IBsodHandler), typeof(ICsvReader), typeof(IUploadLogsHandler), typeof(IDriverModelUpdate), typeof(ISystemRestoreHandler), typeof(IDriverImportanceReclassification), typeof(IDriverReclassificationApi), typeof(IDependentPluginHelper) })
         {
             Assert.NotNull(services.GetService(service));

@@ -50,6 +50,11 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// </summary>
         private static IConfigurationRoot _configuration;
 
+        /// <summary>
+        /// IConfigurationRoot object of the application settings.
+        /// </summary>
+        private static IConfigurationRoot _applicationConfiguration;
+
         public static IConfigurationRoot Configuration
         {
             get
@@ -62,13 +67,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         {
             get
             {
-                if (_configuration == null)
+                if (_applicationConfiguration == null)
                 {
-                    _configuration = new ConfigurationBuilder()
+                    _applicationConfiguration = new ConfigurationBuilder()
                         .AddJsonFile("applicationSettings.json")
                         .Build();
                 }
-                return _configuration;
+                return _applicationConfiguration;
             }
         }
         /// <summary>

@@ -54,7 +54,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
             Logger.Info("Writing to file.");
             using (StreamWriter sw = File.AppendText(fileName))
             {
-                sw.WriteLine(data.ToString(), Encoding.UTF8);
+                sw.WriteLine(data.ToString());
                 sw.Close();
             }
             return true;
