@@ -38,7 +38,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
             try
             {
                 Logger.Info("Called the cancel operation method");
-                dependentPluginHelper.ExternalHandler.Cancelasync(DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.RequestId, out ESubAgentStatus status);
+                dependentPluginHelper.ExternalHandler.CancelAsync(DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.RequestId, out ESubAgentStatus status);
                 if (status != ESubAgentStatus.Success)
                 {
                     Enum.TryParse(status.ToString(), out EDriverUpdateErrorCode errorCode);

@@ -91,7 +91,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 {
                     extendedParas.Add("DEFAULT_SOURCELOCATION", false);
                 }
-                _dependentPluginHelper.ExternalHandler.DownloadInstallasync(requestWrapper?.RequestDetails.RequestId, torritixComponent, proxyInfo, requestWrapper?.CatalogLocation, extendedParas);
+                _dependentPluginHelper.ExternalHandler.DownloadInstallAsync(requestWrapper?.RequestDetails.RequestId, torritixComponent, proxyInfo, requestWrapper?.CatalogLocation, extendedParas);
             }
             catch (Exception ex)
             {
@@ -128,7 +128,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 {
                     extendedParas.Add("DEFAULT_SOURCELOCATION", false);
                 }
-                _dependentPluginHelper.ExternalHandler.Downloadasync(requestWrapper?.RequestDetails?.RequestId, torritixComponent, proxyInfo, requestWrapper?.CatalogLocation, extendedParas);
+                _dependentPluginHelper.ExternalHandler.DownloadAsync(requestWrapper?.RequestDetails?.RequestId, torritixComponent, proxyInfo, requestWrapper?.CatalogLocation, extendedParas);
             }
             catch (Exception ex)
             {

@@ -88,7 +88,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 }
 
                 extendedParas.Add("PROXY_FALLBACK_TO_DIRECT_CONNECTION", true);
-                _dependentPluginHelper.ExternalHandler.Scanasync(wrapper.RequestDetails.RequestId, proxyInfo, wrapper.CatalogLocation, extendedParas);
+                _dependentPluginHelper.ExternalHandler.ScanAsync(wrapper.RequestDetails.RequestId, proxyInfo, wrapper.CatalogLocation, extendedParas);
             }
             catch (Exception ex)
             {

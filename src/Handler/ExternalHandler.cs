@@ -30,14 +30,14 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         {
             get
             {
-                return new ApplicationInfo(GetAppName(), _dbHandler.AppInstallVersion, telemetryConsent());
+                return new ApplicationInfo(GetAppName(), _dbHandler.AppInstallVersion, GetTelemetryConsent());
             }
         }
 
         /// <summary>
         /// Method to check user consent on telemetry.
         /// </summary>
-        private bool telemetryConsent()
+        private bool GetTelemetryConsent()
         {
             bool telemetryConsent = true;
             var consent = _dbHandler.GetAppSettingValue(EAppSetting.TelemetryConsent);
@@ -60,11 +60,11 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// Cancels async
         /// </summary>
         /// <param name="clientRequestID"></param>
-        public void Cancelasync(string clientRequestID ,out ESubAgentStatus agentStatus)
+        public void CancelAsync(string clientRequestID ,out ESubAgentStatus agentStatus)
         {
             // Getting the plugin
             GetBDBService();
-            agentStatus = GetSubAgnetStatus();
+            agentStatus = GetSubAgentStatus();
             _BdbAPIs?.CancelCurrentOperationAsync(clientRequestID, ApplicationInfo).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
@@ -72,11 +72,11 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <summary>
         /// Checks service status
         /// </summary>
-        public CurrentProgressInfo CheckServiceState(out ESubAgentStatus Error)
+        public CurrentProgressInfo CheckServiceState(out ESubAgentStatus agentStatus)
         {
             // Getting the plugin
             GetBDBService();
-            Error = GetSubAgnetStatus();
+            agentStatus = GetSubAgentStatus();
             return _BdbAPIs?.CheckServiceStateAsync().ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
@@ -88,7 +88,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <param name="proxyCredentials"></param>
         /// <param name="catalogLocation"></param>
         /// <param name="extendedParameters"></param>
-        public void Downloadasync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
+        public void DownloadAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
             _BdbAPIs.DownloadUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter();
@@ -102,7 +102,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <param name="proxyCredentials"></param>
         /// <param name="catalogLocation"></param>
         /// <param name="extendedParameters"></param>
-        public void DownloadInstallasync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
+        public void DownloadInstallAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
             _BdbAPIs.ApplyUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter();
@@ -115,7 +115,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <param name="proxyCredentials"></param>
         /// <param name="catalogLocation"></param>
         /// <param name="extendedParameters"></param>
-        public void Scanasync(string clientRequestID, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
+        public void ScanAsync(string clientRequestID, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
             _BdbAPIs.GetApplicableUpdatesDataAsync(clientRequestID, ApplicationInfo, proxyCredentials, catalogLocation,   extendedParameters).ConfigureAwait(false).GetAwaiter();
@@ -128,7 +128,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         public List<string> GetInstalledComponentList(RequestDetails requestDetails, out ESubAgentStatus agentStatus)
         {
             GetBDBService();
-            agentStatus = GetSubAgnetStatus();
+            agentStatus = GetSubAgentStatus();
             string appName = string.Empty;
             if (_dbHandler.CurrentProjectType == EProjectType.DordeTorForPCs) //based on the project type app name is configured
             {
@@ -139,7 +139,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             }
             else
                 appName = "DordeTor";
-            ApplicationInfo appInfo = new ApplicationInfo(appName, _dbHandler.AppInstallVersion, telemetryConsent());
+            ApplicationInfo appInfo = new ApplicationInfo(appName, _dbHandler.AppInstallVersion, GetTelemetryConsent());
             return _BdbAPIs?.GetInstalledComponentListAsync(requestDetails.RequestId, appInfo).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
@@ -210,7 +210,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <summary>
         /// Gets the status of the BDB sub agent
         /// </summary>
-        private ESubAgentStatus GetSubAgnetStatus()
+        private ESubAgentStatus GetSubAgentStatus()
         {
             ESubAgentStatus status = ESubAgentStatus.Success;
             if (_BdbAPIs == null)

@@ -11,9 +11,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <summary>
         /// API to check the status of Device DriverAgent service
         /// </summary>
-        /// <param name="Error">error code from the external SubAgents</param>
+        /// <param name="agentStatus">error code from the external SubAgents</param>
         /// <returns>CurrentProgressInfo object instance containing the service details</returns>
-        CurrentProgressInfo CheckServiceState(out ESubAgentStatus Error);
+        CurrentProgressInfo CheckServiceState(out ESubAgentStatus agentStatus);
 
         /// <summary>
         /// API to initiate a Scan request to the external SubAgents using DCF library
@@ -22,14 +22,14 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <param name="proxyCredentials">proxy credentials to be passed to the ExternalAgent</param>
         /// <param name="catalogLocation">URI location of the catalog</param>
         /// <param name="extendedParameters">extended params that will be passed to the ExternalAgent</param>
-        void Scanasync(string clientRequestID, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
+        void ScanAsync(string clientRequestID, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
 
         /// <summary>
         /// API to cancel an ongoing scan request to the external SubAgents using DCF library
         /// </summary>
         /// <param name="clientRequestID">the unique ID of the scan to be cancelled</param>
         /// <param name="agentStatus">error code from the external SubAgents</param>
-        void Cancelasync(string clientRequestID, out ESubAgentStatus agentStatus);
+        void CancelAsync(string clientRequestID, out ESubAgentStatus agentStatus);
 
         /// <summary>
         /// API to initiate a Apply request to the external SubAgents using DCF library
@@ -39,7 +39,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <param name="proxyCredentials">proxy credentials to be passed to the ExternalAgent</param>
         /// <param name="catalogLocation">URI location of the catalog</param>
         /// <param name="extendedParameters">extended params that will be passed to the ExternalAgent</param>
-        void DownloadInstallasync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
+        void DownloadInstallAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
 
         /// <summary>
         /// API to initiate a Download request to the external SubAgents using DCF library
@@ -49,7 +49,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <param name="proxyCredentials">proxy credentials to be passed to the ExternalAgent</param>
         /// <param name="catalogLocation">URI location of the catalog</param>
         /// <param name="extendedParameters">extended params that will be passed to the ExternalAgent</param>
-        void Downloadasync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
+        void DownloadAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo? proxyCredentials = null, Uri? catalogLocation = null, Dictionary<string, object>? extendedParameters = null);
 
         /// <summary>
         /// Gets the list of installed components
