@@ -14,12 +14,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
     public class CancelOperationApi : BaseHandler
     {
         private readonly ILogger Logger = LogManager.GetLogger(typeof(CancelOperationApi));
-        private readonly IDependentPluginHelper dependentPluginHelper;
+        private readonly IDependentPluginHelper _dependentPluginHelper;
 
         #region Constructor
-        public CancelOperationApi(IDependentPluginHelper _dependentPluginHelper) : base(_dependentPluginHelper.MessageRouterManager)
+        public CancelOperationApi(IDependentPluginHelper dependentPluginHelper) : base(dependentPluginHelper.MessageRouterManager)
         {
-            dependentPluginHelper = _dependentPluginHelper;
+            _dependentPluginHelper = dependentPluginHelper;
         }
         #endregion
 
@@ -38,25 +38,25 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
             try
             {
                 Logger.Info("Called the cancel operation method");
-                dependentPluginHelper.ExternalHandler.CancelAsync(DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.RequestId, out ESubAgentStatus status);
+                _dependentPluginHelper.ExternalHandler.CancelAsync(DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.RequestId, out ESubAgentStatus status);
                 if (status != ESubAgentStatus.Success)
                 {
                     Enum.TryParse(status.ToString(), out EDriverUpdateErrorCode errorCode);
-                    HandlerError(errorCode.ToString(), "Cancel operation failed", (int)status);
+                    HandleError(errorCode.ToString(), "Cancel operation failed", (int)status);
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occurred in the cancel service method. " + ex.Message);
-                HandlerError(EDriverUpdateErrorCode.CancelOperationFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.CancelOperationFailed);
+                HandleError(EDriverUpdateErrorCode.CancelOperationFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.CancelOperationFailed);
             }
         }
-        private void HandlerError(string errorNumber, string message, int code)
+        private void HandleError(string errorNumber, string message, int code)
         {
-            DriverHelper.Instance.SaveDriverScanDetails(new List<DriverScanDetails>(), EDriverScanStatus.Failed, dependentPluginHelper.UploadLogsHandler, dependentPluginHelper.DbHandler);
-            dependentPluginHelper.FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Error.ToString());
+            DriverHelper.Instance.SaveDriverScanDetails(new List<DriverScanDetails>(), EDriverScanStatus.Failed, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler);
+            _dependentPluginHelper.FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Error.ToString());
             DomainModel.MessageResponse responses = DriverHelper.Instance.CreateErrorResponse(errorNumber, message, code);
-            dependentPluginHelper.MessageRouterManager.SendMessageToInternalClient(responses);
+            _dependentPluginHelper.MessageRouterManager.SendMessageToInternalClient(responses);
         }
         #endregion
 

@@ -97,7 +97,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
             {
                 Logger.Error("Error occurred in the Install driver  method. " + ex.Message);
 
-                HandlerError(EDriverUpdateErrorCode.DownloadInstallServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.DownloadInstallServiceFailed);
+                HandleError(EDriverUpdateErrorCode.DownloadInstallServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.DownloadInstallServiceFailed);
 
             }
         }
@@ -134,7 +134,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
             {
                 Logger.Error("Error occurred in the download install service method. " + ex.Message);
 
-                HandlerError(EDriverUpdateErrorCode.DownloadServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.DownloadServiceFailed);
+                HandleError(EDriverUpdateErrorCode.DownloadServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.DownloadServiceFailed);
 
             }
         }
@@ -186,7 +186,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         /// <param name="errorNumber">The error identifier of the error.</param>
         /// <param name="message">The message to be sent to the UI.</param>
         /// <param name="code">The error code</param>
-        private void HandlerError(string errorNumber, string message, int code)
+        private void HandleError(string errorNumber, string message, int code)
         {
             _dependentPluginHelper.FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Error.ToString());
             MessageResponse messageResponse = DriverHelper.Instance.CreateErrorResponse(errorNumber, message, code, true);

@@ -94,7 +94,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
             {
                 Logger.Error("Error occurred in the Driver scan service method. " + ex.Message);
 
-                HandlerError(EDriverUpdateErrorCode.ScanServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.ScanServiceFailed);
+                HandleError(EDriverUpdateErrorCode.ScanServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.ScanServiceFailed);
 
             }
         }
@@ -106,7 +106,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         /// <param name="message">The message to be sent to the UI.</param>
         /// <param name="code">The error code</param>
 
-        private void HandlerError(string errorNumber, string message, int code)
+        private void HandleError(string errorNumber, string message, int code)
         {
             DriverHelper.Instance.SaveDriverScanDetails(new List<DriverScanDetails>(), EDriverScanStatus.Error, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler);
             _dependentPluginHelper.FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Error.ToString());

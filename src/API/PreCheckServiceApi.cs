@@ -69,7 +69,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 {
                     Enum.TryParse(status.ToString(), out EDriverUpdateErrorCode pluginErrorCode);
                     Logger.Error($"Error occurred in the precheck service method. {pluginErrorCode}");
-                    HandlerError(pluginErrorCode.ToString(), "failed to connect with bdb", (int)pluginErrorCode);
+                    HandleError(pluginErrorCode.ToString(), "failed to connect with bdb", (int)pluginErrorCode);
                     return;
                 }
                 if (serviceState != null)
@@ -85,17 +85,17 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                     if (Enum.TryParse(state.ToString(), out EDriverUpdateErrorCode errorCode))
                     {
                         Logger.Info($"Code: {(int)errorCode}");
-                        HandlerError(state.ToString(), "Error from Service", (int)errorCode, serviceState?.OperationProgressInfo);
+                        HandleError(state.ToString(), "Error from Service", (int)errorCode, serviceState?.OperationProgressInfo);
                     }
                     return;
                 }
-                HandlerError(EDriverUpdateErrorCode.BDBServiceFailed.ToString(), "BDB plugin fail to load", (int)EDriverUpdateErrorCode.BDBServiceFailed);              
+                HandleError(EDriverUpdateErrorCode.BDBServiceFailed.ToString(), "BDB plugin fail to load", (int)EDriverUpdateErrorCode.BDBServiceFailed);              
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occurred in the precheck service method. " + ex.Message);
 
-                HandlerError(EDriverUpdateErrorCode.PreCheckServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.PreCheckServiceFailed);
+                HandleError(EDriverUpdateErrorCode.PreCheckServiceFailed.ToString(), ex.Message, (int)EDriverUpdateErrorCode.PreCheckServiceFailed);
 
             }
         }
@@ -106,7 +106,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         /// <param name="message">The message to be sent to the UI.</param>
         /// <param name="code">The error code</param>
         /// <param name="operationProgress">Operation progress</param>
-        private void HandlerError(string errorNumber, string message, int code, OperationProgressChangedEventArgs operationProgress = null)
+        private void HandleError(string errorNumber, string message, int code, OperationProgressChangedEventArgs operationProgress = null)
         {
             DriverHelper.Instance.SaveDriverScanDetails(new List<DriverScanDetails>(), EDriverScanStatus.Error, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler);
             _dependentPluginHelper.FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Error.ToString());

@@ -35,7 +35,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
                 if (this.statisticalRecordInfo is null || this.statisticalRecordInfo.Count == 0)
                 {
-                    this.GetStatisticalRecordInfoFromCSF(csvFilePath);
+                    this.GetStatisticalRecordInfoFromCsv(csvFilePath);
                 }
                 DriversStaticalRecordInfo driverStatisticInfoFromCsvFile = this.GetBsodInfo(os, platform, driverID);
                 if (driverStatisticInfoFromCsvFile is not null)
@@ -81,7 +81,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             return csvInfo;
         }
 
-        private void GetStatisticalRecordInfoFromCSF(string filepath)
+        private void GetStatisticalRecordInfoFromCsv(string filepath)
         {
             this.logger.Info("Getting list of driver statistic info");
             this.statisticalRecordInfo = new List<DriversStaticalRecordInfo>();

@@ -212,7 +212,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         }
         #endregion GetLastInstallationTime
 
-        #region Notificatons
+        #region Notifications
 
         /// <summary>
         /// This method process SW Update notification to UI.
@@ -237,7 +237,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             }
         }
 
-        #endregion Notificatons
+        #endregion Notifications
 
         #region Driver Inventory
 

@@ -1,6 +1,6 @@
 namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 {
-    #region Uisng
+    #region Using
 
     using Torritix.Client.Framework.Common;
     using Torritix.DordeTor.Client.AgentContracts;
@@ -18,26 +18,26 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
     using System.Runtime.Versioning;
     using System.Threading;
 
-    #endregion Uisng
+    #endregion Using
 
     [SupportedOSPlatform("windows")]
     public class DriverModelUpdateHandler : IDriverModelUpdate
     {
         private const string _weeklyEventName = "DriverModelUpdateWeeklyJob";
 
-        private IScheduler Schedular { get; set; }
+        private IScheduler Scheduler { get; set; }
 
         private readonly ILogger Logger = LogManager.GetLogger(typeof(DriverModelUpdateHandler));
         private readonly AutoResetEvent autoResetEventForCatalog = new AutoResetEvent(false);
 
-        private bool _isDownloadSucces = false;
-        private readonly IPluginResolver pluginResolver;
+        private bool _isDownloadSuccess = false;
+        private readonly IPluginResolver _pluginResolver;
         private readonly IDependentPluginHelper _dependentPluginHelper;
 
-        public DriverModelUpdateHandler(IPluginResolver _pluginResolver, IDependentPluginHelper dependentPluginHelper)
+        public DriverModelUpdateHandler(IPluginResolver pluginResolver, IDependentPluginHelper dependentPluginHelper)
         {
             this._dependentPluginHelper = dependentPluginHelper;
-            this.pluginResolver = _pluginResolver;
+            this._pluginResolver = pluginResolver;
         }
 
         public void RegisterForEvents()
@@ -51,7 +51,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             #region Initializing Plugins
 
             this.Logger.Info("Initializing the internal plugins");
-            this.Schedular = this.pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(IScheduler)) as IScheduler;
+            this.Scheduler = this._pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(IScheduler)) as IScheduler;
 
             #endregion
         }
@@ -65,9 +65,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                     {
                         PrimaryTriggerCondition = PrimaryTriggerCondition.Weekly,
                     };
-                    this.Schedular.RegisterOrUpdateAsync(schedulerConfiguration, _weeklyEventName, 0).ConfigureAwait(false).GetAwaiter().GetResult();
+                    this.Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, _weeklyEventName, 0).ConfigureAwait(false).GetAwaiter().GetResult();
                 }
-                DriverHelper.Instance.Agent.RegisterForEvent(_weeklyEventName, Weeklyjob);
+                DriverHelper.Instance.Agent.RegisterForEvent(_weeklyEventName, WeeklyJob);
             }
             catch (Exception ex)
             {
@@ -75,7 +75,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             }
         }
 
-        private void Weeklyjob(object sender, EventManagerArgs e)
+        private void WeeklyJob(object sender, EventManagerArgs e)
         {
             this.Logger.Info("Weekly task event executed.");
             ProcessDriverModelDownload();
@@ -100,27 +100,27 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             Logger.Info($"Process completed with result as {result}");
         }
 
-        private bool DownloadCab(string SourceDownloadFilePath, string targetDownloadPath)
+        private bool DownloadCab(string sourceDownloadFilePath, string targetDownloadPath)
         {
             Logger.Info("Cab downloading started.");
             IDownloadManager downloadManager = this._dependentPluginHelper.DownloadManager;
             downloadManager.DownloadCompleted -= DownloadManager_DownloadCompleted;
             downloadManager.DownloadCompleted += DownloadManager_DownloadCompleted;
-            downloadManager.DownLoad(SourceDownloadFilePath, EBaseLocation.FtpBase, targetDownloadPath, WebRequest.DefaultWebProxy, false);
+            downloadManager.DownLoad(sourceDownloadFilePath, EBaseLocation.FtpBase, targetDownloadPath, WebRequest.DefaultWebProxy, false);
             bool result = autoResetEventForCatalog.WaitOne();
             Logger.Info($"Cab downloading ended with result as  {result}");
-            return _isDownloadSucces;
+            return _isDownloadSuccess;
         }
         private void DownloadManager_DownloadCompleted(object sender, ProgressEventArgs args)
         {
             if (args.Status == EDownloadStatus.Success)
             {
                 Logger.Info("Cab downloaded success.");
-                _isDownloadSucces = true;
+                _isDownloadSuccess = true;
             }
             else
             {
-                _isDownloadSucces = false;
+                _isDownloadSuccess = false;
                 Logger.Error($"Download failed due to " + args.Message);
             }
             autoResetEventForCatalog.Set();
@@ -173,7 +173,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             Logger.Info("Old files deleted.");
 
             string outputDir = Path.Combine(csvFolder, "Extract");
-            string[] extractedFiles = System.IO.Directory.GetFiles(outputDir, "*.csv");
+            string[] extractedFiles = Directory.GetFiles(outputDir, "*.csv");
             foreach (string extractedFile in extractedFiles)
             {
                 string filename = Path.GetFileName(extractedFile);
@@ -184,10 +184,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             return true;
         }
 
-        private void DeleteFolder(string FolderName)
+        private void DeleteFolder(string folderName)
         {
             Logger.Info("Delete the folder after file copied");
-            DirectoryInfo dir = new DirectoryInfo(FolderName);
+            DirectoryInfo dir = new DirectoryInfo(folderName);
             foreach (FileInfo file in dir.GetFiles()) { file.Delete(); }
             dir.Delete();
             Logger.Info("Delete the folder Done..");

@@ -25,14 +25,14 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         private readonly ILogger Logger = LogManager.GetLogger(typeof(InstallResponseHandler));
         private readonly IDependentPluginHelper _dependentPluginHelper;
         private readonly List<string> notApplicableDriverIds = new List<string>();
-        private readonly ISystemRestore systemRestore;
+        private readonly ISystemRestore _systemRestore;
 
         private bool isInstalling;
 
-        public InstallResponseHandler(IDependentPluginHelper dependentPluginHelper, ISystemRestore _systemRestore)
+        public InstallResponseHandler(IDependentPluginHelper dependentPluginHelper, ISystemRestore systemRestore)
         {
             _dependentPluginHelper = dependentPluginHelper;
-            systemRestore = _systemRestore;
+            _systemRestore = systemRestore;
         }
 
         public void HandleDownloadInstallResponse(DriverUpdateProgressResponse driverUpdateProgress,
@@ -295,7 +295,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         private void SaveDriverInstallationDetails(DriverUpdateProgressResponse driverUpdateProgress)
         {
             UploadLogIfFailed(driverUpdateProgress);
-            uint sequenceNumber = systemRestore.GetRestorePointSequenceNumber(Constants.SoftwareDescription);
+            uint sequenceNumber = _systemRestore.GetRestorePointSequenceNumber(Constants.SoftwareDescription);
             Logger.Info($"Latest restore point sequence ID fetched by WMI query: {sequenceNumber}");
 
             var allDriversProgress = driverUpdateProgress?.DriverInstallInfo?.AllDriversProgress;

@@ -13,15 +13,15 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
     {
         #region Private Members
         private readonly ILogger Logger = LogManager.GetLogger(typeof(SystemRestoreHandler));
-        private readonly IDbHandler DbHandler;
-        private readonly ISystemRestore SystemRestore;
+        private readonly IDbHandler _dbHandler;
+        private readonly ISystemRestore _systemRestore;
         #endregion
 
         #region Constructor
-        public SystemRestoreHandler(IDbHandler _dbHandler, ISystemRestore _systemRestore)
+        public SystemRestoreHandler(IDbHandler dbHandler, ISystemRestore systemRestore)
         {
-            DbHandler = _dbHandler;
-            SystemRestore = _systemRestore;
+            _dbHandler = dbHandler;
+            _systemRestore = systemRestore;
         }
         #endregion
 
@@ -32,7 +32,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
 
                 // Get from driver install details
-                List<DriverInstallDetails> installDetails = DbHandler.GetDriverInstallDetailsList();
+                List<DriverInstallDetails> installDetails = _dbHandler.GetDriverInstallDetailsList();
 
                 // Return empty list if there are no driver install details
                 if (installDetails == null || installDetails.Count == 0)
@@ -48,7 +48,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 Logger.Info($"filteredInstallDetails count : {filteredInstallDetails?.Count()}");
 
                 // Get driver scan details
-                List<DriverScanDetails>? driverDetails = DbHandler.GetDriverScanDetailsList();
+                List<DriverScanDetails>? driverDetails = _dbHandler.GetDriverScanDetailsList();
 
                 // Return empty list if there are no filtered driver install details
                 // or no scan details
@@ -89,7 +89,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
         public ERestorePoint GetLastRestoreStatus()
         {
-            uint lastStatus = SystemRestore.GetLastRestoreStatus();
+            uint lastStatus = _systemRestore.GetLastRestoreStatus();
             return lastStatus == 0 ? ERestorePoint.RestoreSuccess
                 : lastStatus == 1 ? ERestorePoint.RestoreFail
                 : lastStatus == 2 ? ERestorePoint.NotRestore : ERestorePoint.RestoreNotExecuted;
