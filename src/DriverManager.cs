@@ -369,7 +369,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
         public Task<DriverUpdateProgressResponse> GetCurrentDriverProgressAsync()
         {
             Logger.Info("Checking for any operation currently running.");
-            return Task.FromResult<DriverUpdateProgressResponse>(DriverHelper.Instance.CurrentOperationProgress);
+            return Task.FromResult(DriverHelper.Instance.CurrentOperationProgress);
         }
         /// <summary>
         /// Invokes logic for processing custom catalog.
@@ -457,7 +457,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
         /// <param name="requestWrapper"></param>
         private void AddCustomCatalogParams(ref RequestWrapper requestWrapper)
         {
-            if (requestWrapper == null || !(CentralDataStore.GetSubClientTypeAsync().GetAsyncResult() != EProjectType.None))
+            if (requestWrapper == null || CentralDataStore.GetSubClientTypeAsync().GetAsyncResult() == EProjectType.None)
             {
                 return;
             }
@@ -497,7 +497,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                 };
                 HandlerUtilities.AddJobDetails(requestDetailsVM.RequestId, EApiMessageId.MSG_DRIVERS_SCAN_JOB);
                 string requestSessionId = CreateGuid.GenerateSessionId(CreateGuid.SessionIdKey.DriverScan);
-                Task task = ScanAsync(requestDetailsVM, requestSessionId);
+                ScanAsync(requestDetailsVM, requestSessionId);
                 waitForScanComplete.WaitOne();
             }
             catch (Exception ex)
@@ -590,7 +590,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             }
             catch (Exception ex)
             {
-                Logger.Error($"exception occurred at {new Action<object, MessageResponse>(DriverDownloadInstall_ProgressEvent)} method with message {ex.Message}");
+                Logger.Error($"exception occurred at {nameof(DriverDownloadInstall_ProgressEvent)} method with message {ex.Message}");
                 ResetState(EApiMessageId.MSG_DRIVER_INSTALL_JOB);
             }
         }
@@ -641,7 +641,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             }
             catch (Exception ex)
             {
-                Logger.Error($"exception occurred at {new Action<object, MessageResponse>(DriverScan_ProgressEvent)} method with message {ex.Message}");
+                Logger.Error($"exception occurred at {nameof(DriverScan_ProgressEvent)} method with message {ex.Message}");
                 ResetState(EApiMessageId.MSG_DRIVERS_SCAN_JOB);
             }
         }
@@ -686,7 +686,6 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
         private string GetBdbStateString()
         {
             ServiceStates serviceState = ServiceStates.NotDefined;
-            Exception caughtException = null;
             try
             {
                 var checkServiceResponse = externalHandler.CheckServiceState(out _);
@@ -698,11 +697,6 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error("failed to get bdb state :" + ex.Message);
-                caughtException = ex;
-            }
-            if (caughtException != null)
-            {
-                serviceState = ServiceStates.NotDefined;
             }
             Logger.Info($"Bdb State:{serviceState}");
             return serviceState.ToString();

@@ -147,11 +147,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         {
             AppConstants.SystemBiosCode = string.Empty;
             Logger.Info("Proceeding to fetch Bios pwd");
-            var bIOSPasswordReturnCode = default(EOnPremManagerReturnCode);
-            AppConstants.SystemBiosCode = _dependentPluginHelper.DriverProcessor.GetSystemBiosPassword(torritixComponent, locale, out bIOSPasswordReturnCode);
-            if (!bIOSPasswordReturnCode.EqualsAny(EOnPremManagerReturnCode.CancelOperation, EOnPremManagerReturnCode.NoResponse))
+            AppConstants.SystemBiosCode = _dependentPluginHelper.DriverProcessor.GetSystemBiosPassword(torritixComponent, locale, out EOnPremManagerReturnCode biosPasswordReturnCode);
+            if (!biosPasswordReturnCode.EqualsAny(EOnPremManagerReturnCode.CancelOperation, EOnPremManagerReturnCode.NoResponse))
             {
-                DriverHelper.Instance.SetDriverInstallCrmErrorCode(torritixComponent, bIOSPasswordReturnCode);
+                DriverHelper.Instance.SetDriverInstallCrmErrorCode(torritixComponent, biosPasswordReturnCode);
             }
         }
 
@@ -219,10 +218,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 var componentRecordId = new Guid(driver.DriverUniqeID);
 
                 // Add driver type
-                var componentType = DCF.UA.Bradbury.API.Models.ComponentType.Create(new DCF.UA.Bradbury.API.Models.ComponentTypeValue(driver.DriverType), driver.DriverTypeName);
+                var componentType = ComponentType.Create(new ComponentTypeValue(driver.DriverType), driver.DriverTypeName);
 
                 // Add driver Category
-                var category = DCF.UA.Bradbury.API.Models.Category.Create(new DCF.UA.Bradbury.API.Models.CategoryValue(driver.DriverCategory), driver.DriverCategoryName);
+                var category = Category.Create(new CategoryValue(driver.DriverCategory), driver.DriverCategoryName);
 
                 // Add Download Url
                 var downloadUrl = (string.IsNullOrEmpty(driver.DownloadUrl) && (driver.DriverId.Length == 40))
@@ -235,10 +234,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                     : new Uri(driver.ImportantUrl);
 
                 // Add Criticality Info
-                var criticality = (Criticality)Enum.Parse(typeof(Criticality), driver.DriverImportanceLevel);
+                var criticality = Enum.Parse<Criticality>(driver.DriverImportanceLevel);
 
                 // Add HashAlgorithm
-                var hashAlgorithm = (HashAlgorithm)Enum.Parse(typeof(HashAlgorithm), driver.HashAlgorithm);
+                var hashAlgorithm = Enum.Parse<HashAlgorithm>(driver.HashAlgorithm);
 
                 // Shared Modules
                 var sharedModules = string.IsNullOrEmpty(driver.SharedModules)
@@ -248,7 +247,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                 // Dependencies
                 var dependencies = GetUpdateDependencyDetails(driver.RecordID);
 
-                _ = Enum.TryParse(driver.IsBiosPasswordSet, true, out BiosPasswordStatus value);
+                _ = Enum.TryParse(driver.IsBiosPasswordSet, true, out BiosPasswordStatus biosPasswordStatus);
                 // Adding all the details to the TorritixUpdatePackageInfo
                 var torritixUpdatePackageInfo = new TorritixUpdatePackageInfo(componentRecordId, driver.DriverId, driver.DriverTitle, driver.CatalogVersion, driver.IsInventoryComponent)
 
@@ -274,7 +273,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
                     PluginId = !string.IsNullOrEmpty(driver.PluginId) ? new Guid(driver.PluginId) : (Guid?)null,
                     ReleaseDate = driver.DriverReleaseDate,
                     SharedModules = sharedModules,
-                    IsBiosPasswordSet = value
+                    IsBiosPasswordSet = biosPasswordStatus
                 };
                 torritixComponents.Add(torritixUpdatePackageInfo);
             }
@@ -285,13 +284,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         /// <summary>
         /// Method to get the update dependency details for the driver
         /// </summary>
-        /// <param name="Id"></param>
+        /// <param name="recordId"></param>
         /// <returns></returns>
-        private DCF.UA.Bradbury.API.Models.UpdateDependency GetUpdateDependencyDetails(long Id)
+        private DCF.UA.Bradbury.API.Models.UpdateDependency GetUpdateDependencyDetails(long recordId)
         {
             Logger.Info("Processing the DependencyDetails ");
             DCF.UA.Bradbury.API.Models.UpdateDependency updateDependency = null;
-            var driverUpdateDependency = _dependentPluginHelper.DbHandler.GetDriverDependency(Id);
+            var driverUpdateDependency = _dependentPluginHelper.DbHandler.GetDriverDependency(recordId);
             if(driverUpdateDependency != null)
             {
                 if(driverUpdateDependency.Roots != null || driverUpdateDependency.Requires!= null || driverUpdateDependency.RequiredBy!= null)

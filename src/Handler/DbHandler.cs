@@ -147,9 +147,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
         #region Driver Install
 
-        public bool SaveDriverInstallDetails(List<FileProgress> fileProgress, uint restorePoint, string sessionId, EScanSource DriverInstallType, ELaunchContext launchContext)
+        public bool SaveDriverInstallDetails(List<FileProgress> fileProgress, uint restorePoint, string sessionId, EScanSource driverInstallType, ELaunchContext launchContext)
         {
-            return _dataStore.SaveDriverInstallDetailsAsync(fileProgress, restorePoint, sessionId, DriverInstallType, launchContext).GetAsyncResult();
+            return _dataStore.SaveDriverInstallDetailsAsync(fileProgress, restorePoint, sessionId, driverInstallType, launchContext).GetAsyncResult();
         }
 
         #endregion
@@ -219,13 +219,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// </summary>
         public void ProcessNotifications()
         {
-            Dictionary<string, string> notifyEventsTemp = new Dictionary<string, string>();
-            notifyEventsTemp.Add("Context", ELaunchContext.Notification1.ToString());
+            Dictionary<string, string> notifyEvents = new Dictionary<string, string>();
+            notifyEvents.Add("Context", ELaunchContext.Notification1.ToString());
 
             if (_dependentPluginHelper.NotificationManager is not null)
             {
                 _dependentPluginHelper.NotificationManager.DeleteNotificationAsync(ENotificationName.TorritixSWNotification, string.Empty).GetAsyncResult();
-                _dependentPluginHelper.NotificationManager.ProcessNotificationAsync(ENotificationName.TorritixSWNotification, JsonSerializer.Serialize(notifyEventsTemp)).GetAsyncResult();
+                _dependentPluginHelper.NotificationManager.ProcessNotificationAsync(ENotificationName.TorritixSWNotification, JsonSerializer.Serialize(notifyEvents)).GetAsyncResult();
             }
         }
 

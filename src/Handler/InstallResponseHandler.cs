@@ -50,7 +50,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                     .FirstOrDefault(x => (x.DriverId.EqualsIgnoreCase(currentItem)
                                          || x.DriverTitle.EqualsIgnoreCase(currentItemName)));
                 driverInstallInfo.PercentCompleted = driverUpdateProgress.PercentageCompleted.ToString();
-                ProgressStage eProgressStage = (ProgressStage)Enum.Parse(typeof(ProgressStage), driverUpdateProgress.Stage.ToString());
+                ProgressStage eProgressStage = Enum.Parse<ProgressStage>(driverUpdateProgress.Stage.ToString());
                 if (currentDriver != null)
                 {
                     Logger.Info($"Current driver info is {currentDriver.DriverTitle} and " +
@@ -136,9 +136,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         {
             Logger.Info("ProcessorNotification: for the scan");
             int lastScanRecords = _dependentPluginHelper.DbHandler.GetLastScanDriverDetails().Count;
-            bool IsScheduled = driverUpdateProgress.RequestDetails.Count > 0 &&
+            bool isScheduled = driverUpdateProgress.RequestDetails.Count > 0 &&
                               driverUpdateProgress.RequestDetails.FirstOrDefault()?.LaunchContext == ELaunchContext.Scheduled;
-            if (IsScheduled && lastScanRecords > 0)
+            if (isScheduled && lastScanRecords > 0)
             {
                 _dependentPluginHelper.DbHandler.ProcessNotifications();
             }
@@ -318,15 +318,15 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         {
             Logger.Info($"checking if failed");
             EDriverInstallationStatus overallInstallStatus = driverUpdateProgress.DriverInstallInfo.CurrentStage;
-            bool IsTpmErrorCodeExist = DriverHelper.Instance.CurrentRequestInProgress.InstallFileProgress.All(all =>
+            bool isTpmErrorCodeExist = DriverHelper.Instance.CurrentRequestInProgress.InstallFileProgress.All(all =>
                                      (all.ResultCode == ExtensibleApplyResultCode.InstallationCompletedRestartRequired.ToString()));
-            bool IsSourceFromBIOSUpdate = DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.ScanSource == EScanSource.BiosUpdate;
+            bool isSourceFromBiosUpdate = DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.ScanSource == EScanSource.BiosUpdate;
 
             Logger.Info($"Overall install status is {overallInstallStatus}");
             if (driverUpdateProgress.ErrorInfo is not null ||
                 (overallInstallStatus.EqualsAny(EDriverInstallationStatus.Failed) &&
                  DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.LaunchContext == ELaunchContext.Manual &&
-                 !IsTpmErrorCodeExist && !IsSourceFromBIOSUpdate))
+                 !isTpmErrorCodeExist && !isSourceFromBiosUpdate))
             {
                 Logger.Info($"Uploading logs");
                 Task.Run(() => DriverUpdateDependencyResolver.InitializeDependencies.GetService<IUploadLogsHandler>().UploadLogsOnFailure(driverUpdateProgress.OperationCategory));
@@ -389,7 +389,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 if (driver.IsBSodCausing)
                 {
                     installStatus = GetDriverInstallationStatus(DriverExitCode.Suppressed.ToString(), DriverExitCode.Suppressed.ToString());
-                    driver.DriverImportanceLevel = $"{driver.DriverImportanceLevel}-{"Suppressed"}";
+                    driver.DriverImportanceLevel = $"{driver.DriverImportanceLevel}-Suppressed";
                 }
                 else
                 {
@@ -415,7 +415,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             List<string> driversInstallFeedData = null;
             try
             {
-                ICSource IcSource = ICSource.Unknown;
+                ICSource icSource = ICSource.Unknown;
                 Logger.Info("BEGIN : Generating Install Driver feed final list");
                 driversInstallFeedData = new List<string>
                 {
@@ -431,7 +431,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                         DateTimeStyles.None, out DateTime dateTime)
                         ? dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff")
                         : "Unknown",
-                    IcSource.ToString(),
+                    icSource.ToString(),
                     sessionId,
                     item.BsodVersion.GetValueOrDefault("Unknown"),
                     item.BsodRate.GetValueOrDefault("Unknown"),
@@ -455,9 +455,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                     ? "Silent"
                     : "Auto";
             DriverExitCode driverExitCode =
-                (DriverExitCode)Enum.Parse(typeof(DriverExitCode), installationStatusCode);
+                Enum.Parse<DriverExitCode>(installationStatusCode);
             DriverExitCode installationExitCode =
-                (DriverExitCode)Enum.Parse(typeof(DriverExitCode), installationErrorCode);
+                Enum.Parse<DriverExitCode>(installationErrorCode);
             if (!isInstalling)
             {
                 switch (driverExitCode)

@@ -92,30 +92,29 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <returns>driver scan details</returns>
         private DriverUpdateProgressResponse ProcessScanReturnCodes(DriverUpdateProgressResponse driverUpdateProgress, SaBdbOperationResponse operationProgress)
         {
-            List<DriverScanDetails> torritix_update_package_info = new List<DriverScanDetails>();
+            List<DriverScanDetails> driverScanDetailsList = new List<DriverScanDetails>();
             ScanReturnCodes scanReturnValue = operationProgress.ExtendedApplicableUpdatesData.GetReturnCode();
             Logger.Info($"ScanReturnCode returned by BDB : {scanReturnValue}");
 
             if (scanReturnValue == ScanReturnCodes.Success)
             {
                 List<TorritixUpdatePackageInfo> torritixUpdatePackageInfoList = GetTorritixUpdatePackageList(operationProgress.ExtendedApplicableUpdatesData, false);
-                torritix_update_package_info = GetDriverScanDetailsList(torritixUpdatePackageInfoList);
+                driverScanDetailsList = GetDriverScanDetailsList(torritixUpdatePackageInfoList);
 
                 // Driver BSOD handling runs after the scan is completed
-                var _bsodHandler = DriverUpdateDependencyResolver.InitializeDependencies.GetService<IBsodHandler>();
-                _bsodHandler.DetermineDriverBSodRateFilter(ref torritix_update_package_info);
+                var bsodHandler = DriverUpdateDependencyResolver.InitializeDependencies.GetService<IBsodHandler>();
+                bsodHandler.DetermineDriverBSodRateFilter(ref driverScanDetailsList);
                 // Processing the driver using the DriverProcessor
-                _driverProcessor.ProcessDriverClassification(torritix_update_package_info);
+                _driverProcessor.ProcessDriverClassification(driverScanDetailsList);
                 // Save the status
-                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(torritix_update_package_info, EDriverScanStatus.ScanSucceeded, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
+                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(driverScanDetailsList, EDriverScanStatus.ScanSucceeded, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
 
                 //Logic for non-depot scan for inventory data
                 ProcessInventoryData(operationProgress);
 
                 // If scan result success then, we can show it as supported. Even if there are no results it doesn't matter for this setting.
                 _dependentPluginHelper.DbHandler.SaveAppSettingValue(EAppSetting.DriverScanSupported, EDriverScanSupport.Supported.ToString());
-                var _sessionId = DriverHelper.Instance.CurrentRequestInProgress.SessionId;
-                GenerateDriverEnumerationFeedFile(driverUpdateProgress.DriverDetails, _sessionId);   // Driver enumeration report
+                GenerateDriverEnumerationFeedFile(driverUpdateProgress.DriverDetails, DriverHelper.Instance.CurrentRequestInProgress.SessionId);   // Driver enumeration report
 
                 bool isBkcFeatureEnabled = _dependentPluginHelper.PolicyManager != null ? _dependentPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.BaselineComplianceDriverUpdate).ConfigureAwait(false).GetAwaiter().GetResult() : true;
                 bool isBKCCompliant = true;
@@ -133,7 +132,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 // Scan is not applicable for this device, so it is shown as not supported.
                 _dependentPluginHelper.DbHandler.SaveAppSettingValue(EAppSetting.DriverScanSupported, EDriverScanSupport.NotSupported.ToString());
 
-                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(torritix_update_package_info, EDriverScanStatus.ScanSucceeded, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
+                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(driverScanDetailsList, EDriverScanStatus.ScanSucceeded, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
 
                 driverUpdateProgress.ErrorInfo = new ErrorDetails
                 {
@@ -145,7 +144,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             }
             else
             {
-                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(torritix_update_package_info, EDriverScanStatus.ScanFailed, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
+                driverUpdateProgress.DriverDetails = DriverHelper.Instance.SaveDriverScanDetails(driverScanDetailsList, EDriverScanStatus.ScanFailed, _dependentPluginHelper.UploadLogsHandler, _dependentPluginHelper.DbHandler).ToList();
 
                 if (operationProgress.ExtendedApplicableUpdatesData.GetAllAuxiliaryFlags() != null && operationProgress.ExtendedApplicableUpdatesData.GetAllAuxiliaryFlags().Count > 0 && !operationProgress.ExtendedApplicableUpdatesData.TestAnyAuxiliaryFlags(AuxiliaryScanCodes.None))
                 {
@@ -234,7 +233,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         {
             Logger.Info("Getting the list of drivers from Torritix package info");
 
-            List<DriverScanDetails> torritix_update_package_info = new List<DriverScanDetails>();
+            List<DriverScanDetails> driverScanDetailsList = new List<DriverScanDetails>();
             foreach (var item in torritixUpdatePackageInfo)
             {
                 if (!IsValidCategory(item.Category))
@@ -285,12 +284,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                     IsBiosPasswordSet = item.IsBiosPasswordSet.ToString(),
                     BiosCodeStatus = EnumUtility<EBiosCodeStatus>.TryParse(item.IsBiosPasswordSet.ToString(), EBiosCodeStatus.NotApplicable)
                 };
-                torritix_update_package_info.Add(driverScanDetails);
+                driverScanDetailsList.Add(driverScanDetails);
             }
 
             Logger.Info("data converted from Torritix Update to scan details");
 
-            return torritix_update_package_info;
+            return driverScanDetailsList;
         }
 
         private bool IsValidCategory(Category categoryObj)
@@ -299,7 +298,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
                 //We are casting using the exiting cast methodology. This does not throw exception and will execute the SetUnknownName()
                 //This Unknown name is specific to this cast implementation
-                var category = Category.Create(new CategoryValue(categoryObj.Value.ToString()), categoryObj.Name);
+                Category.Create(new CategoryValue(categoryObj.Value.ToString()), categoryObj.Name);
                 return true;
             }
             catch (Exception)
@@ -323,8 +322,8 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             try
             {
                 StringBuilder driversEnumerationFeedData = new StringBuilder();
-                StringBuilder driver_details = new StringBuilder();
-                StringBuilder device_details = FeedfileHelper.GetDeviceDetails();
+                StringBuilder noDriverDetails = new StringBuilder();
+                StringBuilder deviceDetails = FeedfileHelper.GetDeviceDetails();
                 string filePath = Path.Combine(FeedfileHelper.CreateDriverLogFileDirectoryIfNotPresent(), "DriverEnumerationFeed_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-ffffff") + ".txt");
                 driversEnumerationFeedData.Append(string.Format("{0}\t{1}", "service_tag\tplatform\tutc_timestamp\tfull_version_number\tos\tos_service_pack\tos_type\twarranty_end_date\tdriver_id\tsequence_number\tname\tdriver_version\trelease_date\tcriticality\tpnpid\texisting_driver\tdescription\ttype\tcategory\turl\tid\tfilename\tformat\tfile_type\tsize\ticsource\tsession_id\tfile_version\tbsod_rate", Environment.NewLine));   //Assigning column headings 
 
@@ -348,12 +347,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
                 if (driverDetails.Count == 0)
                 {
-                    driver_details.Append(string.Format("\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{1}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{2}\t{0}\t{0}\t{3}", "NA", "No Driver updates available", sessionId, Environment.NewLine));
-                    driversEnumerationFeedData.Append(device_details).Append(driver_details);
+                    noDriverDetails.Append(string.Format("\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{1}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{2}\t{0}\t{0}\t{3}", "NA", "No Driver updates available", sessionId, Environment.NewLine));
+                    driversEnumerationFeedData.Append(deviceDetails).Append(noDriverDetails);
                 }
                 else
                 {
-                    driversEnumerationFeedData = DriverFeedData(driverDetails, driversEnumerationFeedData, sessionId, device_details);
+                    driversEnumerationFeedData = DriverFeedData(driverDetails, driversEnumerationFeedData, sessionId, deviceDetails);
                 }
 
                 FeedfileHelper.WriteFile(filePath, driversEnumerationFeedData.ToString().Trim());
@@ -385,7 +384,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 if (item.IsBSodCausing)
                 {
                     //added Suppression Tag
-                    item.DriverImportanceLevel = $"{item.DriverImportanceLevel}-{"Suppressed"}";
+                    item.DriverImportanceLevel = $"{item.DriverImportanceLevel}-Suppressed";
                 }
                 DriverFeedFinalList(item, strDeviceDetails, sessionId)?.ForEach(item =>
                 {
@@ -407,28 +406,28 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         /// <returns></returns>
         private List<string> DriverFeedFinalList(DriverScanDetails item, StringBuilder strDeviceDetails, string sessionId)
         {
-            List<string> _driverFeedFinalListToBuildFile = null;
-            ICSource icsource_driver = ICSource.ClientDriver;
+            List<string> driverFeedFinalList = null;
+            ICSource icSource = ICSource.ClientDriver;
             try
             {
                 //Added for PPS requirement
-                var validRD = DateTime.TryParse(item.DriverReleaseDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedReleaseDate);
+                var isValidReleaseDate = DateTime.TryParse(item.DriverReleaseDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedReleaseDate);
 
-                _driverFeedFinalListToBuildFile = new List<string>
+                driverFeedFinalList = new List<string>
                {
                 strDeviceDetails.ToString(), item.DriverId, "NA",item.DriverTitle.GetValueOrDefault("Unknown"), item.CatalogVersion.GetValueOrDefault("Unknown"),
-                validRD ? parsedReleaseDate.ToString("yyyy-MM-dd HH:mm:ss.fff") : "Unknown",item.DriverImportanceLevel.GetValueOrDefault("Unknown"), item.CatalogPnpId.GetValueOrDefault("Unknown"),
+                isValidReleaseDate ? parsedReleaseDate.ToString("yyyy-MM-dd HH:mm:ss.fff") : "Unknown",item.DriverImportanceLevel.GetValueOrDefault("Unknown"), item.CatalogPnpId.GetValueOrDefault("Unknown"),
                 item.InventoryVersion.GetValueOrDefault("Unknown"),(string.IsNullOrEmpty(item.DriverDescription) ?"Unknown": item.DriverDescription.Replace("\n","",StringComparison.InvariantCultureIgnoreCase).Replace("\r","", StringComparison.InvariantCultureIgnoreCase)),
                 item.DriverType.GetValueOrDefault("Unknown"), item.DriverCategory.GetValueOrDefault("Unknown"),item.DownloadUrl.GetValueOrDefault("Unknown"),
                 item.DriverUniqeID.GetValueOrDefault("Unknown"),item.FileName.GetValueOrDefault("Unknown"), "Update Package for Microsoft Windows",
-                "LWXP", item.DriverSize.GetValueOrDefault("Unknown"),icsource_driver.ToString(), sessionId,item.BsodVersion.GetValueOrDefault("Unknown"),item.BsodRate.GetValueOrDefault("Unknown") //#BSOD
+                "LWXP", item.DriverSize.GetValueOrDefault("Unknown"),icSource.ToString(), sessionId,item.BsodVersion.GetValueOrDefault("Unknown"),item.BsodRate.GetValueOrDefault("Unknown") //#BSOD
                 };
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occured while processing Driverfeedfinallist " + ex.Message + " for driver scan details of " + item.FileName);
             }
-            return _driverFeedFinalListToBuildFile;
+            return driverFeedFinalList;
         }
     
 

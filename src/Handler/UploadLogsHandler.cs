@@ -32,8 +32,8 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             Logger.Info("Uploading logs for BDB in failure case");
             try
             {
-                var result = _pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
-                var fullPackageInstalled = result.GetAppSettingsValueAsync(EAppSetting.EnableFullPackage).ConfigureAwait(false).GetAwaiter().GetResult();
+                var centralDataStore = _pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
+                var fullPackageInstalled = centralDataStore.GetAppSettingsValueAsync(EAppSetting.EnableFullPackage).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (fullPackageInstalled.GetBoolValueFromString())
                 {
                     IFileUpload? fileUpload = _pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(IFileUpload)) as IFileUpload;
@@ -45,10 +45,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                     };
                     if (eDriverOperationCategory == EDriverOperationCategory.Install || eDriverOperationCategory == EDriverOperationCategory.Rollback)
                     {
-                        var BDBLogInfo = GetDupLogs();
-                        if (BDBLogInfo.LogFilePath.Count > 0)
+                        var bdbLogInfo = GetDupLogs();
+                        if (bdbLogInfo.LogFilePath.Count > 0)
                         {
-                            logList.Add(BDBLogInfo);
+                            logList.Add(bdbLogInfo);
                         }
                     }
                     fileUpload.UploadDebugLogsAsync(logList);

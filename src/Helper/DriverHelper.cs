@@ -215,9 +215,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// <summary>
         /// This will save the driver scan details
         /// </summary>
-        /// <param name="DriverScanDetails"></param>
+        /// <param name="driverScanDetails"></param>
         /// <returns></returns>
-        public IEnumerable<DriverScanDetails> SaveDriverScanDetails(List<DriverScanDetails> DriverScanDetails,
+        public IEnumerable<DriverScanDetails> SaveDriverScanDetails(List<DriverScanDetails> driverScanDetails,
             EDriverScanStatus scanStatus, IUploadLogsHandler uploadLogsHandler, IDbHandler dbHandler)
         {
             if (scanStatus == EDriverScanStatus.Success) {
@@ -230,7 +230,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
             {
                 DriverScan scan = new DriverScan()
                 {
-                    AvailableDriversForUpdate = DriverScanDetails.Count,
+                    AvailableDriversForUpdate = driverScanDetails.Count,
                     ScanType = requestDetails.RequestDetails.ScanSource,
                     LaunchContext = requestDetails.RequestDetails.LaunchContext,
                     SessionId = requestDetails.SessionId,
@@ -240,21 +240,21 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
                 bool success = dbHandler.SaveDriverScan(scan);
                 Logger.Info($"Done updating the driver scan info  and result is {success} and for source {requestDetails.RequestDetails.ScanSource}");
 
-                success = dbHandler.SaveDriverScanDetails(DriverScanDetails);
+                success = dbHandler.SaveDriverScanDetails(driverScanDetails);
 
                 Logger.Info($"Done saving the driver details and result is {success} and for source {requestDetails.RequestDetails.ScanSource}");
             }
 
             Logger.Info("Saving for all request details done.");
 
-            return DriverScanDetails;
+            return driverScanDetails;
         }
 
         /// <summary>
         /// Gets the Error Response
         /// </summary>
         /// <returns></returns>
-        public MessageResponse CreateErrorResponse(string errorCode, string description, int code, bool isrecovery = true, OperationProgressChangedEventArgs operationProgress = null)
+        public MessageResponse CreateErrorResponse(string errorCode, string description, int code, bool isRecovery = true, OperationProgressChangedEventArgs operationProgress = null)
         {
            
             var response= new MessageResponse()
@@ -264,7 +264,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
                     ErrorNumber = errorCode,
                     Description = description,
                     Code = code,
-                    Recovery = isrecovery
+                    Recovery = isRecovery
                 },
                 Progress = 100,
                 RequestDetails = GetRequestDetails(),
@@ -318,7 +318,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
             ProxyCredential proxyCredential = new ProxyCredential();
             proxyCredential.UserName = proxy.ProxyUserName;
             proxyCredential.Credential = proxy.ProxySecretCode;
-            string address = string.IsNullOrEmpty(proxy.ProxyAddress) ? proxy.ProxyAddress : System.Web.HttpUtility.UrlDecode(proxy.ProxyAddress);
+            string address = string.IsNullOrEmpty(proxy.ProxyAddress) ? proxy.ProxyAddress : HttpUtility.UrlDecode(proxy.ProxyAddress);
             if (proxy.ProxyAddress != null && !proxy.ProxyAddress.StartsWith("http://"))
             {
                 address = "http://" + address;
@@ -364,7 +364,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
                 foreach (DriverScanDetails downloadDetail in driverScanDetails)
                 {
                     Logger.Info($"Adding file progress for driver id {downloadDetail.RecordID} ");
-                    double size = Convert.ToDouble(downloadDetail.DriverSize, System.Globalization.CultureInfo.InvariantCulture);
+                    double size = Convert.ToDouble(downloadDetail.DriverSize, CultureInfo.InvariantCulture);
                     FileProgress progress = new FileProgress()
                     {
                         DriverId = downloadDetail.DriverId,

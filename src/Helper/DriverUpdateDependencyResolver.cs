@@ -163,7 +163,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
 
                     ServiceRegistryCollections.AddSingleton(Configuration);
                     ServiceRegistryCollections.AddSingleton<IMessageTracker, MessageTracker>();
-                    MessageRouterContainer.InitializeMessageRouter(ServiceRegistryCollections, new  System.Collections.Generic.List<EClientSource>{EClientSource.DordeTorClient});
+                    MessageRouterContainer.InitializeMessageRouter(ServiceRegistryCollections, new List<EClientSource>{EClientSource.DordeTorClient});
                     _serviceProvider = ServiceRegistryCollections.BuildServiceProvider();
                     return _serviceProvider;
                 }

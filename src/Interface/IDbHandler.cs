@@ -94,10 +94,10 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface
         /// <param name="fileProgress">file progress result</param>
         /// <param name="restorePoint">restore point creation result</param>
         /// <param name="sessionId">Session id of the install</param>
-        /// <param name="DriverInstallType">Driver install type</param>
+        /// <param name="driverInstallType">Driver install type</param>
         /// <param name="launchContext">The mode in which Driver Update UI is launched</param>
         /// <returns>true if the details are saved successfully</returns>
-        bool SaveDriverInstallDetails(List<FileProgress> fileProgress, uint restorePoint, string sessionId, EScanSource DriverInstallType, ELaunchContext launchContext);
+        bool SaveDriverInstallDetails(List<FileProgress> fileProgress, uint restorePoint, string sessionId, EScanSource driverInstallType, ELaunchContext launchContext);
 
         /// <summary>
         /// Gets Warranty Details

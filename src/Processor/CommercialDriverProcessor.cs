@@ -23,7 +23,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Processor
         /// <summary>
         /// Logger
         /// </summary>
-        private static readonly ILogger Logger = LogManager.GetLogger(typeof(CommercialDriverProcessor), null);
+        private static readonly ILogger Logger = LogManager.GetLogger(typeof(CommercialDriverProcessor));
 
         /// <summary>
         /// Plugin Resolver
@@ -43,15 +43,15 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Processor
         {
             get
             {
-                var biosCredentialManager = Torritix.DordeTor.Client.Utilities.Extension.GetAsyncResult<IBiosCredentialManager>(RetryPolicyManager.ExecuteAsync<IBiosCredentialManager>(() => _pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(IBiosCredentialManager)) as IBiosCredentialManager, delegate (RetryOption<IBiosCredentialManager> retryOptions)
+                var biosCredentialManager = RetryPolicyManager.ExecuteAsync(() => _pluginResolver.GetInternalPlugin(DriverHelper.Instance.Agent, typeof(IBiosCredentialManager)) as IBiosCredentialManager, retryOptions =>
                 {
-                    retryOptions.RetryWhen((IBiosCredentialManager plugin, int retryCount) =>
+                    retryOptions.RetryWhen((plugin, retryCount) =>
                     {
                         var isPluginRunning = plugin != null && plugin.GetAgentPluginInfo().PluginEnabled;
                         Logger.Debug($"Is BiosCredentialManager/CrmHelper Plugin Running : {isPluginRunning}");
                         return !isPluginRunning;
                     }).SetRetryInterval(5000).RetryAttempts(5);
-                }));
+                }).GetAsyncResult();
                 if (biosCredentialManager != null && biosCredentialManager.GetAgentPluginInfo().PluginEnabled)
                 {
                     return biosCredentialManager;
@@ -132,21 +132,21 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Processor
 
         private bool IsDriverImportanceReclassificationRequired()
         {
-            bool isNecessaryForReclaissification = false;
+            bool isReclassificationNecessary = false;
             try
             {
-                var isFeatureEnabled = Torritix.DordeTor.Client.Utilities.Extension.GetAsyncResult<bool>(_dependentPluginHelper.PolicyManager.GetFeatureStateAsync(Torritix.DordeTor.Client.DomainModel.EFeatureName.DriverImportanceClassification, ELaunchContext.Driver, null));
-                var isDriverClassificationUserTogglePreferenceEnabled = !Torritix.DordeTor.Client.Utilities.Extension.GetAsyncResult<bool>(_dependentPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.DriverClassification, ELaunchContext.Driver, null)) ||
-                    ExtensionUtility.GetBoolValueFromString(Torritix.DordeTor.Client.Utilities.Extension.GetAsyncResult<string>(_dependentPluginHelper.CentralDataStore.GetPreferenceValueAsync(EPreference.ImplicitReclassificationToggle)));
+                var isFeatureEnabled = _dependentPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.DriverImportanceClassification, ELaunchContext.Driver, null).GetAsyncResult();
+                var isDriverClassificationUserTogglePreferenceEnabled = !_dependentPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.DriverClassification, ELaunchContext.Driver, null).GetAsyncResult() ||
+                    ExtensionUtility.GetBoolValueFromString(_dependentPluginHelper.CentralDataStore.GetPreferenceValueAsync(EPreference.ImplicitReclassificationToggle).GetAsyncResult());
                 var isUserRequest = DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.ScanSource == EScanSource.UI;
-                isNecessaryForReclaissification = isFeatureEnabled && isDriverClassificationUserTogglePreferenceEnabled && isUserRequest;
-                Logger.Debug($"IsDriverImportanceReclassificationRequired : {isNecessaryForReclaissification}");
+                isReclassificationNecessary = isFeatureEnabled && isDriverClassificationUserTogglePreferenceEnabled && isUserRequest;
+                Logger.Debug($"IsDriverImportanceReclassificationRequired : {isReclassificationNecessary}");
             }
             catch(Exception ex)
             {
                 Logger.Error("Exception occured while checking IsDriverImportanceReclassificationRequired : " + ex.Message);
             }
-            return isNecessaryForReclaissification;
+            return isReclassificationNecessary;
         }
         #endregion Methods
     }

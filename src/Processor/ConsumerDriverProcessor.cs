@@ -15,7 +15,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Processor
         /// <summary>
         /// Logger
         /// </summary>
-        private static readonly ILogger Logger = LogManager.GetLogger(typeof(ConsumerDriverProcessor), null);
+        private static readonly ILogger Logger = LogManager.GetLogger(typeof(ConsumerDriverProcessor));
 
         public string GetSystemBiosPassword(List<TorritixUpdatePackageInfo> torritixUpdatePackageInfoList
             , string locale, out EOnPremManagerReturnCode crmErrorCode)
