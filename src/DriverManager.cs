@@ -180,15 +180,15 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                     List<IFlowStep> flowSteps = new List<IFlowStep>();
 
                     IFlowStep preCheckStep = new FlowStep(
-                    name: "PrecheckServiceState",
+                    name: AppConstants.PrecheckService,
                     flowStepCommand: new BaseCommand()
-                    { MessageId = "PreCheckService", Command = "PreCheck", Parameters = parameters },
+                    { MessageId = AppConstants.PrecheckMessageId, Command = AppConstants.PrecheckCommand, Parameters = parameters },
                     timeout: 360);
                     flowSteps.Add(preCheckStep);
                     IFlowStep scanStep = new FlowStep(
-                    name: "PerformScanStep",
+                    name: AppConstants.PerformScan,
                     flowStepCommand: new BaseCommand()
-                    { MessageId = "DriverScan", Command = "Scan", Parameters = parameters },
+                    { MessageId = AppConstants.PerformScanMessageId, Command = AppConstants.PerformScanCommand, Parameters = parameters },
                     timeout: 900);
                     flowSteps.Add(scanStep);
 
@@ -227,9 +227,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                     };
                     parameters.Add(new KeyValuePair<string, object>(DriverAppKey.RequestObject.ToString(), requestWrapperObject));
                     IFlowStep cancelStep = new FlowStep(
-                    name: "CancelStep",
+                    name: AppConstants.CancelScan,
                     flowStepCommand: new BaseCommand()
-                    { MessageId = "CancelOperation", Command = "Cancel", Parameters = parameters },
+                    { MessageId = AppConstants.CancelMessageId, Command = AppConstants.CancelCommand, Parameters = parameters },
                     timeout: 300);
                     cancelFlowSteps.Add(cancelStep);
                     flowManager.Start(cancelFlowSteps, messageRouter, false);
@@ -280,13 +280,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                 DriverHelper.Instance.InsertFileProgress(driverDetails);
                 List<IFlowStep> flowSteps = new List<IFlowStep>();
                 IFlowStep preCheckStep = new FlowStep(
-                    name: "PrecheckServiceState",
-                    flowStepCommand: new BaseCommand() { MessageId = "PreCheckService", Command = "PreCheck", Parameters = parameters },
+                    name: AppConstants.PrecheckService,
+                    flowStepCommand: new BaseCommand() { MessageId = AppConstants.PrecheckMessageId, Command = AppConstants.PrecheckCommand, Parameters = parameters },
                     timeout: 360);
                 flowSteps.Add(preCheckStep);
                 IFlowStep installStep = new FlowStep(
-                    name: "Install Driver",
-                    flowStepCommand: new BaseCommand() { MessageId = "DownloadInstallDriver", Command = "DownloadInstall", Parameters = parameters },
+                    name: AppConstants.InstallDriver,
+                    flowStepCommand: new BaseCommand() { MessageId = AppConstants.InstallMessageId, Command = AppConstants.InstallCommand, Parameters = parameters },
                     timeout: 1020);
                 flowSteps.Add(installStep);
                 flowManager.Start(flowSteps, messageRouter, false);
@@ -318,13 +318,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                 DriverHelper.Instance.InsertFileProgress(driverDetails);
                 List<IFlowStep> flowSteps = new List<IFlowStep>();
                 IFlowStep preCheckStep = new FlowStep(
-                    name: "PrecheckServiceState",
-                    flowStepCommand: new BaseCommand() { MessageId = "PreCheckService", Command = "PreCheck", Parameters = parameters },
+                    name: AppConstants.PrecheckService,
+                    flowStepCommand: new BaseCommand() { MessageId = AppConstants.PrecheckMessageId, Command = AppConstants.PrecheckCommand, Parameters = parameters },
                     timeout: 360);
                 flowSteps.Add(preCheckStep);
                 IFlowStep downloadStep = new FlowStep(
-                    name: "DownloadDriver",
-                    flowStepCommand: new BaseCommand() { MessageId = "DownloadInstallDriver", Command = "Download", Parameters = parameters },
+                    name: AppConstants.DownloadDriver,
+                    flowStepCommand: new BaseCommand() { MessageId = AppConstants.InstallMessageId, Command = AppConstants.DownloadCommand, Parameters = parameters },
                     timeout: 1020);
                 flowSteps.Add(downloadStep);
                 flowManager.Start(flowSteps, messageRouter, false);

@@ -52,11 +52,11 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         {
             base.Invoke(message);
 
-            if (message.Command == "DownloadInstall")
+            if (message.Command == AppConstants.InstallCommand)
             {
                 InstallDrivers();
             }
-            else if (message.Command == "Download")
+            else if (message.Command == AppConstants.DownloadCommand)
             {
                 DownloadDrivers();
             }

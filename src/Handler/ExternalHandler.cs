@@ -133,12 +133,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             if (_dbHandler.CurrentProjectType == EProjectType.DordeTorForPCs) //based on the project type app name is configured
             {
                 if (requestDetails.ScanSource == EScanSource.DordeTorWeb)
-                    appName = "DordeTorClientWeb";
+                    appName = AppConstants.ApplicationNameWeb;
                 else
-                    appName = "DordeTorClientOnTheBox";
+                    appName = AppConstants.ApplicationNameOnTheBox;
             }
             else
-                appName = "DordeTor";
+                appName = AppConstants.ConsumerApplicationName;
             ApplicationInfo appInfo = new ApplicationInfo(appName, _dbHandler.AppInstallVersion, GetTelemetryConsent());
             return _BdbAPIs?.GetInstalledComponentListAsync(requestDetails.RequestId, appInfo).ConfigureAwait(false).GetAwaiter().GetResult();
         }
@@ -199,12 +199,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             if (_dbHandler.CurrentProjectType == EProjectType.DordeTorForPCs)  //based on the project type app name is configured
             {
                 if (DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.ScanSource == EScanSource.DordeTorWeb)
-                    return "DordeTorClientWeb";
+                    return AppConstants.ApplicationNameWeb;
                 else
-                    return "DordeTorClientOnTheBox";
+                    return AppConstants.ApplicationNameOnTheBox;
             }
             else
-                return "DordeTor";
+                return AppConstants.ConsumerApplicationName;
         }
 
         /// <summary>

@@ -357,9 +357,9 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
                 StringBuilder installfeed = new StringBuilder();
                 string feedPath = Path.Combine(FeedfileHelper.CreateDriverLogFileDirectoryIfNotPresent(), "DriverInstallFeed_"
-                                                                                                  + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-ffffff") + ".txt");
+                                                                                                  + DateTime.Now.ToString(AppConstants.FileTimeStampForClickFeed) + ".txt");
                 installfeed.Append(string.Format("{0}\t{1}",
-                    "service_tag\tplatform\tutc_timestamp\tfull_version_number\tos\tos_service_pack\tos_type\twarranty_end_date\tsequence_number\tstate\tcriticality\turl\tdriver_id\tname\tdriver_version\trelease_date\ticsource\tsession_id\tfile_version\tbsod_rate\ttype\tcategory"
+                    AppConstants.DriverInstallFeedFileHeading
                     , Environment.NewLine));
                 if (driverUpdateProgressResponse.DriverDetails.Count > 0)
                 {
@@ -420,23 +420,23 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 driversInstallFeedData = new List<string>
                 {
                     strDeviceDetails.ToString(),
-                    item.InventoryVersion.GetValueOrDefault("Unknown"),
+                    item.InventoryVersion.GetValueOrDefault(AppConstants.Unknown),
                     installStatus,
-                    item.DriverImportanceLevel.GetValueOrDefault("Unknown"),
-                    item.DownloadUrl.GetValueOrDefault("Unknown"),
-                    item.DriverId.GetValueOrDefault("Unknown"),
-                    item.DriverTitle.GetValueOrDefault("Unknown"),
-                    item.CatalogVersion.GetValueOrDefault("Unknown"),
+                    item.DriverImportanceLevel.GetValueOrDefault(AppConstants.Unknown),
+                    item.DownloadUrl.GetValueOrDefault(AppConstants.Unknown),
+                    item.DriverId.GetValueOrDefault(AppConstants.Unknown),
+                    item.DriverTitle.GetValueOrDefault(AppConstants.Unknown),
+                    item.CatalogVersion.GetValueOrDefault(AppConstants.Unknown),
                     DateTime.TryParse(item.DriverReleaseDate, CultureInfo.InvariantCulture,
                         DateTimeStyles.None, out DateTime dateTime)
-                        ? dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff")
-                        : "Unknown",
+                        ? dateTime.ToString(AppConstants.UtcTimeStampFormat)
+                        : AppConstants.Unknown,
                     icSource.ToString(),
                     sessionId,
-                    item.BsodVersion.GetValueOrDefault("Unknown"),
-                    item.BsodRate.GetValueOrDefault("Unknown"),
-                    item.DriverType.GetValueOrDefault("Unknown"),
-                    item.DriverCategory.GetValueOrDefault("Unknown")
+                    item.BsodVersion.GetValueOrDefault(AppConstants.Unknown),
+                    item.BsodRate.GetValueOrDefault(AppConstants.Unknown),
+                    item.DriverType.GetValueOrDefault(AppConstants.Unknown),
+                    item.DriverCategory.GetValueOrDefault(AppConstants.Unknown)
                 };
             }
             catch (Exception ex)
@@ -452,8 +452,8 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         {
             string driverInstallationStatus =
                 DriverHelper.Instance.CurrentRequestInProgress.RequestDetails.ScanSource == EScanSource.AutoUpdate
-                    ? "Silent"
-                    : "Auto";
+                    ? AppConstants.Silent
+                    : AppConstants.Auto;
             DriverExitCode driverExitCode =
                 Enum.Parse<DriverExitCode>(installationStatusCode);
             DriverExitCode installationExitCode =
@@ -721,7 +721,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
                 fileProgress.Status = EDriverInstallationStatus.Failed;
                 fileProgress.ResultCode = EDriverInstallationErrorCode.FailedInOSEnvironment.ToString();
-                fileProgress.ErrorMessage = "ErrorMsg_1";
+                fileProgress.ErrorMessage = ErrorMessages.GenericErrorMessage;
                 Logger.Info($"Driver {driverId} is present in DriverScanDetails table. New InstallationReturnCode value " +
                             $"is {fileProgress.ResultCode}");
             }
@@ -729,7 +729,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             {
                 fileProgress.Status = EDriverInstallationStatus.Installed;
                 fileProgress.ResultCode = EDriverInstallationErrorCode.NoUpdateFoundInPMPlugin.ToString();
-                fileProgress.ErrorMessage = "ErrorMsg_1";
+                fileProgress.ErrorMessage = ErrorMessages.GenericErrorMessage;
                 Logger.Info($"Driver {driverId} is neither present in InventoryDetails table, " +
                             $"nor in DriverScanDetails table." +
                             $" New InstallationReturnCode value is {fileProgress.ResultCode}");

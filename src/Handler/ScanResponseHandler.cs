@@ -324,8 +324,8 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 StringBuilder driversEnumerationFeedData = new StringBuilder();
                 StringBuilder noDriverDetails = new StringBuilder();
                 StringBuilder deviceDetails = FeedfileHelper.GetDeviceDetails();
-                string filePath = Path.Combine(FeedfileHelper.CreateDriverLogFileDirectoryIfNotPresent(), "DriverEnumerationFeed_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-ffffff") + ".txt");
-                driversEnumerationFeedData.Append(string.Format("{0}\t{1}", "service_tag\tplatform\tutc_timestamp\tfull_version_number\tos\tos_service_pack\tos_type\twarranty_end_date\tdriver_id\tsequence_number\tname\tdriver_version\trelease_date\tcriticality\tpnpid\texisting_driver\tdescription\ttype\tcategory\turl\tid\tfilename\tformat\tfile_type\tsize\ticsource\tsession_id\tfile_version\tbsod_rate", Environment.NewLine));   //Assigning column headings 
+                string filePath = Path.Combine(FeedfileHelper.CreateDriverLogFileDirectoryIfNotPresent(), "DriverEnumerationFeed_" + DateTime.Now.ToString(AppConstants.FileTimeStampForClickFeed) + ".txt");
+                driversEnumerationFeedData.Append(string.Format("{0}\t{1}", AppConstants.DriverEnumerationFileHeading, Environment.NewLine));   //Assigning column headings 
 
                 bool isInventoryDataRequired = _dependentPluginHelper.PolicyManager != null ? _dependentPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.InventoryDataRequired).ConfigureAwait(false).GetAwaiter().GetResult() : false;
                 if (_dependentPluginHelper.PolicyManager != null && isInventoryDataRequired)
@@ -347,7 +347,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
                 if (driverDetails.Count == 0)
                 {
-                    noDriverDetails.Append(string.Format("\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{1}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{2}\t{0}\t{0}\t{3}", "NA", "No Driver updates available", sessionId, Environment.NewLine));
+                    noDriverDetails.Append(string.Format("\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{1}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{0}\t{2}\t{0}\t{0}\t{3}", AppConstants.DefaultStateCode, AppConstants.DriverNotAvailable, sessionId, Environment.NewLine));
                     driversEnumerationFeedData.Append(deviceDetails).Append(noDriverDetails);
                 }
                 else
@@ -415,12 +415,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
 
                 driverFeedFinalList = new List<string>
                {
-                strDeviceDetails.ToString(), item.DriverId, "NA",item.DriverTitle.GetValueOrDefault("Unknown"), item.CatalogVersion.GetValueOrDefault("Unknown"),
-                isValidReleaseDate ? parsedReleaseDate.ToString("yyyy-MM-dd HH:mm:ss.fff") : "Unknown",item.DriverImportanceLevel.GetValueOrDefault("Unknown"), item.CatalogPnpId.GetValueOrDefault("Unknown"),
-                item.InventoryVersion.GetValueOrDefault("Unknown"),(string.IsNullOrEmpty(item.DriverDescription) ?"Unknown": item.DriverDescription.Replace("\n","",StringComparison.InvariantCultureIgnoreCase).Replace("\r","", StringComparison.InvariantCultureIgnoreCase)),
-                item.DriverType.GetValueOrDefault("Unknown"), item.DriverCategory.GetValueOrDefault("Unknown"),item.DownloadUrl.GetValueOrDefault("Unknown"),
-                item.DriverUniqeID.GetValueOrDefault("Unknown"),item.FileName.GetValueOrDefault("Unknown"), "Update Package for Microsoft Windows",
-                "LWXP", item.DriverSize.GetValueOrDefault("Unknown"),icSource.ToString(), sessionId,item.BsodVersion.GetValueOrDefault("Unknown"),item.BsodRate.GetValueOrDefault("Unknown") //#BSOD
+                strDeviceDetails.ToString(), item.DriverId, AppConstants.DefaultStateCode,item.DriverTitle.GetValueOrDefault(AppConstants.Unknown), item.CatalogVersion.GetValueOrDefault(AppConstants.Unknown),
+                isValidReleaseDate ? parsedReleaseDate.ToString(AppConstants.UtcTimeStampFormat) : AppConstants.Unknown,item.DriverImportanceLevel.GetValueOrDefault(AppConstants.Unknown), item.CatalogPnpId.GetValueOrDefault(AppConstants.Unknown),
+                item.InventoryVersion.GetValueOrDefault(AppConstants.Unknown),(string.IsNullOrEmpty(item.DriverDescription) ?AppConstants.Unknown: item.DriverDescription.Replace(AppConstants.LineFeed,AppConstants.NoSpace,StringComparison.InvariantCultureIgnoreCase).Replace(AppConstants.CarriageReturn,AppConstants.NoSpace, StringComparison.InvariantCultureIgnoreCase)),
+                item.DriverType.GetValueOrDefault(AppConstants.Unknown), item.DriverCategory.GetValueOrDefault(AppConstants.Unknown),item.DownloadUrl.GetValueOrDefault(AppConstants.Unknown),
+                item.DriverUniqeID.GetValueOrDefault(AppConstants.Unknown),item.FileName.GetValueOrDefault(AppConstants.Unknown), "Update Package for Microsoft Windows",
+                "LWXP", item.DriverSize.GetValueOrDefault(AppConstants.Unknown),icSource.ToString(), sessionId,item.BsodVersion.GetValueOrDefault(AppConstants.Unknown),item.BsodRate.GetValueOrDefault(AppConstants.Unknown) //#BSOD
                 };
             }
             catch (Exception ex)

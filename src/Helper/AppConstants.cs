@@ -12,13 +12,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// </summary>
         public const string NoSpace = "";
         /// <summary>
-        /// Represents the CarriageReturn character
-        /// </summary>
-        public const string CarriageReturn = "\n";
-        /// <summary>
         /// Represents the LineFeed character
         /// </summary>
-        public const string LineFeed = "\r";
+        public const string LineFeed = "\n";
+        /// <summary>
+        /// Represents the CarriageReturn character
+        /// </summary>
+        public const string CarriageReturn = "\r";
 
         /// <summary>
         /// Represents the Commercial Application Name
@@ -125,7 +125,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// <summary>
         /// Constant for Download Cancelled
         /// </summary>
-        public const string DowloadCancelled = "_Download_Cancelled_";
+        public const string DownloadCancelled = "_Download_Cancelled_";
 
         /// <summary>
         /// Constant for Download Success
@@ -201,7 +201,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// <summary>
         ///  Represents the status code for unknown success or failure code received from driver install
         /// </summary>
-        public const string DUnkowncode = "25";
+        public const string DUnknownCode = "25";
         /// <summary>
         /// Represents the status code for providing invalid bios for driver installation
         /// </summary>

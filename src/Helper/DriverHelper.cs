@@ -5,6 +5,7 @@ using Torritix.DordeTor.Client.AgentContracts;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
 using Torritix.DordeTor.Client.DomainModel.Helpers;
+using Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler;
 using Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface;
 using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.Utility;
@@ -289,7 +290,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
                 CurrentRequestInProgress.InstallFileProgress.ForEach(x =>
                 {
                     x.Status = EDriverInstallationStatus.Failed;
-                    x.ErrorMessage = "ErrorMsg_1";
+                    x.ErrorMessage = ErrorMessages.GenericErrorMessage;
                 });
 
                 progress.DriverInstallInfo.AllDriversProgress = CurrentRequestInProgress.InstallFileProgress;

@@ -33,14 +33,14 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
             DeviceDetails deviceDetails = dbHandler.DeviceDetails;
             WarrantyDetails warrantyDetails = dbHandler.GetWarrantyList();
             InstallDetails installDetails = dbHandler.InstallDetails;
-            return sbDeviceDetails.Append($"{(string.IsNullOrEmpty(deviceDetails.ServiceTag) ? "Unknown" : deviceDetails.ServiceTag)}\t" +
-                                    $"{(string.IsNullOrEmpty(deviceDetails.Model) ? "Unknown" : deviceDetails.Model)}\t" +
-                                    $"{DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}\t" +
-                                    $"{(string.IsNullOrEmpty(installDetails.Version) ? "Unknown" : installDetails.Version)}\t" +
-                                    $"{(string.IsNullOrEmpty(deviceDetails.OperatingSystem) ? "Unknown" : deviceDetails.OperatingSystem)}\t" +
-                                    $"{(string.IsNullOrEmpty(deviceDetails.ServicePack) ? "Unknown" : deviceDetails.ServicePack)}\t" +
-                                    $"{(string.IsNullOrEmpty(deviceDetails.Type) ? "Unknown" : deviceDetails.Type)}\t" +
-                                    $"{(!string.IsNullOrEmpty(warrantyDetails.ExpiryDate.ToString()) ? warrantyDetails.ExpiryDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "Unknown")}");
+            return sbDeviceDetails.Append($"{(string.IsNullOrEmpty(deviceDetails.ServiceTag) ? AppConstants.Unknown : deviceDetails.ServiceTag)}\t" +
+                                    $"{(string.IsNullOrEmpty(deviceDetails.Model) ? AppConstants.Unknown : deviceDetails.Model)}\t" +
+                                    $"{DateTime.Now.ToUniversalTime().ToString(AppConstants.UtcTimeStampFormat, CultureInfo.InvariantCulture)}\t" +
+                                    $"{(string.IsNullOrEmpty(installDetails.Version) ? AppConstants.Unknown : installDetails.Version)}\t" +
+                                    $"{(string.IsNullOrEmpty(deviceDetails.OperatingSystem) ? AppConstants.Unknown : deviceDetails.OperatingSystem)}\t" +
+                                    $"{(string.IsNullOrEmpty(deviceDetails.ServicePack) ? AppConstants.Unknown : deviceDetails.ServicePack)}\t" +
+                                    $"{(string.IsNullOrEmpty(deviceDetails.Type) ? AppConstants.Unknown : deviceDetails.Type)}\t" +
+                                    $"{(!string.IsNullOrEmpty(warrantyDetails.ExpiryDate.ToString()) ? warrantyDetails.ExpiryDate.ToString(AppConstants.WarrantyTimeStampFormat, CultureInfo.InvariantCulture) : AppConstants.Unknown)}");
         }
 
         /// <summary>
