@@ -158,15 +158,15 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         /// Preparing the bdb service request 
         /// </summary> 
         /// <param name="wrapper"></param>
-        /// <param name="proxyinfo"></param>
+        /// <param name="proxyInfo"></param>
         /// <param name="extendedParas"></param>
         /// <param name="torritixComponent"></param>
-        private void GetRequest(out RequestWrapper wrapper, out ProxyInfo proxyinfo, out Dictionary<string, object> extendedParas, out List<TorritixUpdatePackageInfo> torritixComponent)
+        private void GetRequest(out RequestWrapper wrapper, out ProxyInfo proxyInfo, out Dictionary<string, object> extendedParas, out List<TorritixUpdatePackageInfo> torritixComponent)
         {
             Logger.Info("Called the GetRequest ");
             wrapper = DriverHelper.Instance.CurrentRequestInProgress;
             var proxy = _dependentPluginHelper.DbHandler.GetProxy();
-            proxyinfo = DriverHelper.Instance.GetBdbProxyInfo(proxy);
+            proxyInfo = DriverHelper.Instance.GetBdbProxyInfo(proxy);
 
             extendedParas = new Dictionary<string, object>();
             if (IsBitLockerEnabled())
@@ -208,11 +208,11 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.API
         private List<TorritixUpdatePackageInfo> GetTorritixUpdatePackageInfos()
         {
             Logger.Info("Processing  the TorritixPackageinfo ");
-            var driverscanDetails = DriverHelper.Instance.CurrentRequestInProgress.DriverScanDetails;
+            var driverScanDetails = DriverHelper.Instance.CurrentRequestInProgress.DriverScanDetails;
             var torritixComponents = new List<TorritixUpdatePackageInfo>();
 
             // Looping each driver
-            foreach (var driver in driverscanDetails)
+            foreach (var driver in driverScanDetails)
             {
                 // Add package unique id
                 var componentRecordId = new Guid(driver.DriverUniqeID);

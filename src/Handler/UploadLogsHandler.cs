@@ -88,14 +88,14 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 if (latestFiles.Count > 0)
                 {
                     Logger.Info("getting files for the drivers");
-                    var driverdetails = DriverHelper.Instance.CurrentRequestInProgress.InstallFileProgress.Where(x => x.Status == EFileDownloadStatus.SkippedRunningDrivers ||
+                    var driverDetails = DriverHelper.Instance.CurrentRequestInProgress.InstallFileProgress.Where(x => x.Status == EFileDownloadStatus.SkippedRunningDrivers ||
                     x.Status == EFileDownloadStatus.Failed
                     || x.Status == EFileDownloadStatus.Successful);
                     //Filters the driver_bdb latest file and adds to the log list
                     latestFiles.ForEach(x =>
                     {
                         string fileNameOnly = Path.GetFileNameWithoutExtension(x.FullName);
-                        if (driverdetails.Any(f => fileNameOnly.Contains(f.DriverId, StringComparison.InvariantCultureIgnoreCase)))
+                        if (driverDetails.Any(f => fileNameOnly.Contains(f.DriverId, StringComparison.InvariantCultureIgnoreCase)))
                         {
                             Logger.Info($"Added the dup file name for  {x.Name} ");
                             logInfo.LogFilePath.Add(x.Name);
