@@ -51,7 +51,7 @@ DownloadManager.MirrorFolder = InHostFolder(host.DownloadMirror);
 IDriverManager driverManager = new DriverManager(agent);
 Print(driverManager.GetAgentPluginInfo());
 DriverUpdateProgressResponse lastScan = null, lastInstall = null;
-var finalResponse = new TaskCompletionSource();
+var finalResponse = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 driverManager.DriverProgressChangedEvent += (_, response) =>
 {
     Print(response);
@@ -80,7 +80,7 @@ List<DriverScanDetails> Drivers(string[] ids) => ids.Length == 1 && ids[0] == "a
     : lastScan?.DriverDetails?.Where(driver => ids.Contains(driver.DriverId)).ToList() ?? new List<DriverScanDetails>();
 Task Requested(Func<Task> operation)
 {
-    finalResponse = new TaskCompletionSource();
+    finalResponse = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
     return operation();
 }
 
