@@ -205,7 +205,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at ScanAsync method : {ex.Message}");
-                return Task.FromResult<object>(null);
+                return Task.FromException(ex);
             }
         }
         /// <summary>
@@ -239,7 +239,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at CancelAsync method : {ex.Message}");
-                return Task.FromResult<object>(null);
+                return Task.FromException(ex);
             }
         }
         /// <summary>
@@ -295,7 +295,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at DownloadInstallAsync method : {ex.Message}");
-                return Task.FromResult<object>(null);
+                return Task.FromException(ex);
             }
         }
 
@@ -333,7 +333,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at DownloadFilesAsync method : {ex.Message}");
-                return Task.FromResult<object>(null);
+                return Task.FromException(ex);
             }
         }
 
@@ -387,11 +387,13 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                     Interlocked.Increment(ref customCatalogRetryCount);
                     return ProcessCustomCatalogAsync(eScanSource);
                 }
+                Interlocked.Exchange(ref customCatalogRetryCount, 0);
                 return Task.FromResult(customCatalogRetryCode);
             }
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at DownloadFilesAsync method : {ex.Message}");
+                Interlocked.Exchange(ref customCatalogRetryCount, 0);
                 return Task.FromResult(CustomCatalogRetryCodes.CustomErrorCode);
             }
 
@@ -487,7 +489,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                     IsServiceBusy = true,
                     IsUIBusy = false,
                     OperationType = EOperationType.DriversDownload
-                }).GetAwaiter();
+                }).ConfigureAwait(false).GetAwaiter().GetResult();
                 MessageTracker.Register(EMessageTrackerkey.DriverScan, DriverScanTimeoutResponse, 300);
                 RequestDetails requestDetailsVM = new RequestDetails()
                 {
@@ -504,7 +506,8 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             {
                 Logger.Error($"Exception occurred at RunDriverScan method with message : {ex.Message}");
                 driverUpdateProgressResponse = null;
-                waitForScanComplete.Set();
+                DriverProgressChangedEvent -= DriverScan_ProgressEvent;
+                waitForScanComplete.Reset();
             }
             return driverUpdateProgressResponse;
         }
@@ -536,7 +539,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
                     IsServiceBusy = true,
                     IsUIBusy = false,
                     OperationType = EOperationType.DriverInstall
-                }).GetAwaiter();
+                }).ConfigureAwait(false).GetAwaiter().GetResult();
                 HandlerUtilities.AddJobDetails(requestDetailsVM.RequestId, EApiMessageId.MSG_DRIVER_INSTALL_JOB);
                 MessageTracker.Register(EMessageTrackerkey.DriverScan, DriverInstallTimeoutResponse, 600);
                 DriverProgressChangedEvent -= DriverDownloadInstall_ProgressEvent;
@@ -548,7 +551,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate
             catch (Exception ex)
             {
                 Logger.Error($"Exception occurred at DownloadAndInstallDrivers method with message : {ex.Message}");
-                waitForScanComplete.Set();
+                waitForScanComplete.Reset();
                 driverUpdateProgressResponse = null;
             }
             return driverUpdateProgressResponse;

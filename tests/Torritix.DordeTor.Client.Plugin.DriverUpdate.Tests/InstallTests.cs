@@ -36,6 +36,16 @@ public class InstallTests(StartedHost host) : HostTest(host)
     public async Task Silent_install_returns_the_final_result_and_null_without_drivers()
     {
         List<DriverScanDetails> drivers = Host.Scan().DriverDetails.Where(d => d.DriverId == "APP5Z").ToList();
+        Host.Agent.InternalPlugins.Remove(Host.DataStore);
+        try
+        {
+            Assert.Null(await Host.DriverManager.DownloadInstallAsync(drivers));
+            await Assert.ThrowsAsync<NullReferenceException>(() => Host.DriverManager.DownloadInstallAsync(StartedHost.NewRequest(), null, drivers));
+        }
+        finally
+        {
+            Host.Agent.InternalPlugins.Add(Host.DataStore);
+        }
 
         DriverUpdateProgressResponse response = await Host.DriverManager.DownloadInstallAsync(drivers);
 

@@ -59,6 +59,8 @@ public class QueryTests(StartedHost host) : HostTest(host)
             int processed = handler.ProcessedCount;
             Assert.Equal(CustomCatalogRetryCodes.CustomErrorCode, await Host.DriverManager.ProcessCustomCatalogAsync(EScanSource.UI));
             Assert.Equal(processed + 2, handler.ProcessedCount);
+            Assert.Equal(CustomCatalogRetryCodes.CustomErrorCode, await Host.DriverManager.ProcessCustomCatalogAsync(EScanSource.UI));
+            Assert.Equal(processed + 4, handler.ProcessedCount);
 
             Host.EditCatalog(catalog => catalog["Applicable"].AsArray().RemoveAt(0));
             File.Move(Host.CatalogPath, customCatalog);

@@ -56,6 +56,18 @@ public class ScanTests(StartedHost host) : HostTest(host)
     [Fact]
     public async Task Silent_scan_returns_the_final_response_and_clears_its_app_state()
     {
+        Host.Agent.InternalPlugins.Remove(Host.DataStore);
+        try
+        {
+            Assert.Null(await Host.DriverManager.ScanAsync());
+            await Assert.ThrowsAsync<NullReferenceException>(() => Host.DriverManager.ScanAsync(StartedHost.NewRequest(), null));
+        }
+        finally
+        {
+            Host.Agent.InternalPlugins.Add(Host.DataStore);
+        }
+        Host.Scan();
+
         DriverUpdateProgressResponse response = await Host.DriverManager.ScanAsync();
 
         Assert.True(response.IsFinalResponse);
