@@ -102,7 +102,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
                 if (allCsvFiles.Length > 0)
                     filePath = allCsvFiles.FirstOrDefault();
                 else
-                    Logger.Error($"File Info : No File present in Directory {allCsvFiles}");
+                    Logger.Error($"File Info : No File present in Directory {sduPath}");
             }
             return filePath;
         }

@@ -114,6 +114,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
             catch (Exception ex)
             {
                 this.logger.Error("Error occurred while reading CSV file: " + ex.Message);
+                this.statisticalRecordInfo = null;
             }
         }
 

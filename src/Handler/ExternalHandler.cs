@@ -91,7 +91,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         public void DownloadAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
-            _BdbAPIs.DownloadUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter();
+            _BdbAPIs.DownloadUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         public void DownloadInstallAsync(string clientRequestID, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
-            _BdbAPIs.ApplyUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter();
+            _BdbAPIs.ApplyUpdatesAsync(clientRequestID, ApplicationInfo, updateComponents, proxyCredentials, catalogLocation, extendedParameters).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Handler
         public void ScanAsync(string clientRequestID, ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null)
         {
             Subscribe();
-            _BdbAPIs.GetApplicableUpdatesDataAsync(clientRequestID, ApplicationInfo, proxyCredentials, catalogLocation,   extendedParameters).ConfigureAwait(false).GetAwaiter();
+            _BdbAPIs.GetApplicableUpdatesDataAsync(clientRequestID, ApplicationInfo, proxyCredentials, catalogLocation,   extendedParameters).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using Torritix.DCF.UA.Bradbury.API.Interfaces;
 using Torritix.DCF.UA.Bradbury.API.Models;
+using Torritix.DCF.UA.Bradbury.API.Updates;
 using Torritix.DCF.UA.Bradbury.APIs.Enums;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
@@ -51,6 +53,18 @@ public class ScanTests(StartedHost host) : HostTest(host)
         Assert.Equal("Optional", network.DriverImportanceLevel);
         Assert.Equal(("0.01", false), (audio.BsodRate, audio.IsBSodCausing));
         Assert.Equal((null, false), (application.BsodRate, application.IsBSodCausing));
+
+        string csv = Path.Combine(Host.Folder, "SDU/SDU-20261101.CSV");
+        string rows = File.ReadAllText(csv);
+        File.WriteAllText(csv, rows.Replace("Latitude 7450,AUD7X2", "\"Latitude 7450\"x,AUD7X2"));
+        try
+        {
+            Assert.All(Host.Scan().DriverDetails, d => Assert.Null(d.BsodRate));
+        }
+        finally
+        {
+            File.WriteAllText(csv, rows);
+        }
     }
 
     [Fact]
@@ -115,6 +129,17 @@ public class ScanTests(StartedHost host) : HostTest(host)
         Assert.Equal(nameof(EDriverUpdateErrorCode.ScanFailed), failed.ErrorInfo.ErrorNumber);
         Assert.Equal(new[] { "CatalogSignatureInvalid" }, failed.BDBScanErrorCode);
         Assert.Equal(EDriverScanStatus.ScanFailed, Host.DataStore.Scans.Last().Status);
+
+        Host.Agent.ExternalPlugins.Clear();
+        Host.Agent.ExternalPlugins.Add(new FaultingBdb(Host.CatalogPath));
+        MessageResponse faulted = Host.Run(dm => dm.ScanAsync(StartedHost.NewRequest(), null)).Last();
+        Assert.Equal(nameof(EDriverUpdateErrorCode.ScanServiceFailed), faulted.ErrorDetails.ErrorNumber);
+    }
+
+    private sealed class FaultingBdb(string catalogPath) : BradburyUpdateService(catalogPath), IBradburyAPIs
+    {
+        public new Task GetApplicableUpdatesDataAsync(string clientRequestId, ApplicationInfo applicationInfo, ProxyInfo proxy, Uri catalogLocation, Dictionary<string, object> extendedParameters) =>
+            Task.FromException(new InvalidOperationException("scan could not start"));
     }
 
     [Fact]
