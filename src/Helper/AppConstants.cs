@@ -295,12 +295,12 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
         /// <summary>
         /// Represents the Server path for catalog
         /// </summary>
-        public static string FtpServerCatalogPath { get; } = System.IO.Path.Combine(FtpServerPath, "serviceability", "catalog");
+        public static string FtpServerCatalogPath { get; } = FtpServerPath + "serviceability/catalog";
         
         /// <summary>
         /// Represents the path to download SaCustomCatalog cab file
         /// </summary>
-        public static string FtpServerCabDownloadPath => System.IO.Path.Combine(FtpServerCatalogPath, DordeTorDriverModelCatalogFile);
+        public static string FtpServerCabDownloadPath => FtpServerCatalogPath + "/" + DordeTorDriverModelCatalogFile;
 
         /// <summary>
         /// Gets or sets the Service Version for which Driver Request has been initiated

@@ -320,7 +320,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
             proxyCredential.UserName = proxy.ProxyUserName;
             proxyCredential.Credential = proxy.ProxySecretCode;
             string address = string.IsNullOrEmpty(proxy.ProxyAddress) ? proxy.ProxyAddress : HttpUtility.UrlDecode(proxy.ProxyAddress);
-            if (proxy.ProxyAddress != null && !proxy.ProxyAddress.StartsWith("http://"))
+            if (proxy.ProxyAddress != null && !proxy.ProxyAddress.StartsWith("http://") && !proxy.ProxyAddress.StartsWith("https://"))
             {
                 address = "http://" + address;
             }

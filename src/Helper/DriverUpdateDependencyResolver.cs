@@ -158,6 +158,7 @@ namespace Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper
                     else
                     {
                         Logger.Error("Central Data Store plugin could not be loaded.");
+                        ServiceRegistryCollections.Clear();
                         return null;
                     }
 

@@ -162,6 +162,13 @@ public class ScanTests(StartedHost host) : HostTest(host)
     }
 
     [Fact]
+    public void Bdb_proxy_address_keeps_its_scheme_and_gets_http_when_it_has_none()
+    {
+        Assert.Equal("https://proxy.example:8443/", DriverHelper.Instance.GetBdbProxyInfo(new Proxy { ProxyAddress = "https://proxy.example", ProxyPort = 8443, ProxyUserName = "corp\\scan" }).Address.ToString());
+        Assert.Equal("http://proxy.example:8080/", DriverHelper.Instance.GetBdbProxyInfo(new Proxy { ProxyAddress = "proxy.example", ProxyPort = 8080, ProxyUserName = "corp\\scan" }).Address.ToString());
+    }
+
+    [Fact]
     public void Reclassification_is_asked_for_by_the_commercial_processor_and_not_by_the_consumer_one()
     {
         Host.Scan();

@@ -5,6 +5,7 @@ using Torritix.DordeTor.Client.Agent.Host;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
 using Torritix.DordeTor.Client.Plugin.DriverUpdate;
+using Torritix.DordeTor.Client.Plugin.DriverUpdate.Helper;
 using Torritix.DordeTor.Client.Plugin.DriverUpdate.Interface;
 using Torritix.DordeTor.Client.Stubs.ReclassificationServer;
 using Torritix.DordeTor.Client.Utilities;
@@ -66,9 +67,12 @@ public sealed class StartedHost : IDisposable
         Policy = new PolicyManager { EnabledFeatures = [EFeatureName.DriverBSODRate, EFeatureName.InventoryDataRequired, EFeatureName.DriverImportanceClassification, EFeatureName.BaselineComplianceDriverUpdate, EFeatureName.BiosPasswordSupport, EFeatureName.DriverScanOnCatalogChangeEnabled] };
         Bdb = new BradburyUpdateService(CatalogPath, 0, "4.2.0");
         SystemRestore.RestorePoints.Add((41, "Torritix Client Management Service"));
-        Agent.InternalPlugins.AddRange([DataStore, Policy, Scheduler, Notifications, new MyAccount { AccessToken = "token" }, Bios, Uploads]);
+        Agent.InternalPlugins.AddRange([Policy, Scheduler, Notifications, new MyAccount { AccessToken = "token" }, Bios, Uploads]);
         Agent.ExternalPlugins.Add(Bdb);
         DriverManager = new DriverManager(Agent);
+        // The resolver is first asked before the data store's plug-in has loaded, and gives no services then.
+        Assert.Null(DriverUpdateDependencyResolver.InitializeDependencies);
+        Agent.InternalPlugins.Add(DataStore);
         DriverManager.OnStartPlugin();
         SpinWait.SpinUntil(() => Agent.IsRegisteredForEvent("DriverModelUpdateWeeklyJob"), 30000);
         Thread.Sleep(500);
